@@ -27,7 +27,7 @@ public class FakeCustomerApiClient : ICustomerApiClient
         if (existing is not null) return Task.FromResult(new CreateCustomerResponse(existing, false));
 
         var id = (_customers.Count + 1).ToString();
-        var customer = new CustomerDto(id, id, request.Name, request.Phone, request.Address, null);
+        var customer = new CustomerDto(id, id, request.Name, request.Phone ?? string.Empty, request.Address, null);
         _customers.Add(customer);
         return Task.FromResult(new CreateCustomerResponse(customer, true));
     }
@@ -43,29 +43,29 @@ public class FakePrintJobsApiClient : IPrintJobsApiClient
         {
             new(
                 JobId: "FAKE-JOB-1",
-                Title: "Fake Print Job",
-                OrderNumber: "CC-0001",
-                BranchName: "Fake Branch",
+                Name: "Fake Print Job",
+                OrderRef: "CC-0001",
+                Branch: "Fake Branch",
                 CustomerName: "Sample Customer",
                 CustomerPhone: "+201000000000",
                 CustomerAddress: "Sample Street",
-                OrderType: "delivery",
+                FulfillmentType: "delivery",
                 Notes: "No onions",
-                CreatedAt: DateTime.UtcNow.ToString("O"),
+                OrderTime: DateTime.UtcNow.ToString("O"),
                 JobType: "initial",
-                RouteGroup: "preparation",
-                Attempts: 1,
+                PrintScope: "preparation",
+                RevisionNumber: 1,
                 Lines: new[]
                 {
                     new PrintJobLineDto(
-                        Name: "Burger",
-                        Sku: "P-BURGER",
-                        VariantName: "",
-                        Station: "Kitchen",
-                        Quantity: 2,
-                        Note: "Well done",
-                        KitchenPrinterProfileId: "1",
-                        KitchenPrinterAssignments: Array.Empty<PrintJobPrinterHintDto>())
+                        LineId: "1",
+                        ProductId: "P-BURGER",
+                        ProductName: "Burger",
+                        CategoryId: "1",
+                        CategoryName: "Kitchen",
+                        Qty: 2,
+                        LineNote: "Well done",
+                        PrinterHints: Array.Empty<PrintJobPrinterHintDto>())
                 })
         };
     }
@@ -181,7 +181,7 @@ public class FakeOrdersApiClient : IOrdersApiClient
         var orderNumber = $"POS/{DateTime.UtcNow:yyyyMMdd}/{request.Order.LocalOrderNumber}";
         return Task.FromResult(new PushOrderResponse(true, Guid.NewGuid().ToString(), orderNumber,"synced","Accepted by fake backend."));
     }
-    public Task<PosOrderKitchenPrintTruthResponse> GetKitchenPrintTruthAsync(string orderRef, string accessToken, CancellationToken cancellationToken = default)=>Task.FromResult(new PosOrderKitchenPrintTruthResponse(true,orderRef,"not_required","Not Required",0,0,string.Empty,string.Empty));
+    public Task<PosOrderKitchenPrintTruthResponse?> GetKitchenPrintTruthAsync(string orderRef, string accessToken, CancellationToken cancellationToken = default)=>Task.FromResult<PosOrderKitchenPrintTruthResponse?>(new PosOrderKitchenPrintTruthResponse(true,orderRef,"not_required","Not Required",0,0,string.Empty,string.Empty));
     public Task<PosOrderKitchenPrintReportResponse> ReportKitchenPrintAsync(PosOrderKitchenPrintReportRequest request, string accessToken, CancellationToken cancellationToken = default)=>Task.FromResult(new PosOrderKitchenPrintReportResponse(true,request.OrderRef,request.Status,request.JobType.Equals("initial",StringComparison.OrdinalIgnoreCase)?1:2,true,"Accepted by fake backend."));
 }
 

@@ -127,7 +127,10 @@ public class FakeAuthApiClient : IAuthApiClient
                 250,
                 "Fake Manager",
                 1,
-                request.ManagerApprovalToken)));
+                request.ManagerApprovalToken,
+                string.Empty,
+                string.Empty,
+                Array.Empty<PosSessionPaymentMethodLine>())));
     }
 
     public Task<PosSessionActionResponse> ClosePosSessionAsync(string accessToken, PosSessionCloseRequest request, CancellationToken cancellationToken = default)

@@ -29,13 +29,13 @@ public class FakeBranchCallCenterOrdersApiClient : IBranchCallCenterOrdersApiCli
         => Mutation("paid", "Payment recorded.");
 
     public Task<IReadOnlyList<BranchCallCenterDeliveryAgentDto>> GetDeliveryAgentsAsync(string orderId, string accessToken, CancellationToken cancellationToken = default)
-        => Task.FromResult<IReadOnlyList<BranchCallCenterDeliveryAgentDto>>(new[] { new BranchCallCenterDeliveryAgentDto("1", "Demo Driver", "DRV1") });
+        => Task.FromResult<IReadOnlyList<BranchCallCenterDeliveryAgentDto>>(new[] { new BranchCallCenterDeliveryAgentDto("1", "Demo Driver", "DRV1", "", Array.Empty<string>()) });
 
     /// <summary>
     /// Echoes the requested agent id but always names the agent "Demo Driver", whatever id is sent.
     /// </summary>
     public Task<BranchCallCenterMutationResponse> AssignAgentAsync(string orderId, string deliveryAgentId, int clientRevisionNumber, string accessToken, CancellationToken cancellationToken = default)
-        => Task.FromResult(new BranchCallCenterMutationResponse(true, deliveryAgentId: deliveryAgentId, deliveryAgentName: "Demo Driver", status: "agent_assigned", message: "Delivery agent assigned."));
+        => Task.FromResult(new BranchCallCenterMutationResponse(true, DeliveryAgentId: deliveryAgentId, DeliveryAgentName: "Demo Driver", BranchStatus: "agent_assigned", Message: "Delivery agent assigned."));
 
     public Task<BranchCallCenterMutationResponse> ShipAsync(string orderId, string accessToken, string deliveryAgentName = "", int clientRevisionNumber = 0, CancellationToken cancellationToken = default)
         => Mutation("shipped", "Order shipped.");
@@ -50,5 +50,5 @@ public class FakeBranchCallCenterOrdersApiClient : IBranchCallCenterOrdersApiCli
     /// Only the "paid" status also sets the payment status; every other action leaves it empty.
     /// </summary>
     private static Task<BranchCallCenterMutationResponse> Mutation(string status, string message)
-        => Task.FromResult(new BranchCallCenterMutationResponse(true, status: status, paymentStatus: status == "paid" ? "paid" : "", message: message));
+        => Task.FromResult(new BranchCallCenterMutationResponse(true, BranchStatus: status, PaymentStatus: status == "paid" ? "paid" : "", Message: message));
 }

@@ -43,8 +43,8 @@ public class FakeCallCenterDesktopApiClient : ICallCenterDesktopApiClient
     /// </summary>
     public Task<ComplaintOptionsResponse> GetComplaintOptionsAsync(string accessToken, CancellationToken cancellationToken = default)
         => Task.FromResult(new ComplaintOptionsResponse(
-            new[] { new ComplaintOptionDto("1", "Other", "none") },
-            new[] { new ComplaintOptionDto("1", "No Action Required", "none") },
+            new[] { new ComplaintOptionDto("1", "Other") },
+            new[] { new ComplaintOptionDto("1", "No Action Required") },
             new[] { new ComplaintAssignableUserDto("1", "Demo Operator") },
             true));
 

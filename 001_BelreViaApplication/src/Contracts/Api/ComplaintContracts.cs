@@ -35,13 +35,6 @@ public record ComplaintAffectedLineDto(
     string Quantity,
     string Subtotal);
 
-public record ComplaintEventDto(
-    string Id,
-    string Type,
-    string OccurredAt,
-    string User,
-    string Details);
-
 /// <summary>
 /// Fields after Events are optional, so callers that omit them get "none", "not_required", empty
 /// strings and a zero refundable amount. New optional fields must stay after the required ones.

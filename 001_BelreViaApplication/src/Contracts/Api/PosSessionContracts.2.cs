@@ -1,5 +1,3 @@
-using BelreVia.Core.Models;
-
 namespace BelreVia.Application.Contracts.Api;
 
 /// <summary>

@@ -1,0 +1,3 @@
+namespace BelreVia.Application.UseCases.Login;
+
+public record LoginResult(bool Success, string Message);
