@@ -1,3 +1,9 @@
+using System.IO;
+using System.Windows;
+using BelreVia.Desktop.Services.Printing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
 namespace BelreVia.Desktop;
 
 /// <summary>
@@ -9,4 +15,26 @@ public partial class App : System.Windows.Application
     /// The services every window and view model resolves; set once at start-up.
     /// </summary>
     public static IServiceProvider Services { get; private set; } = null!;
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        var configuration = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json")
+            .Build();
+
+        // The local store lives in the user's local application data, e.g.
+        // %LOCALAPPDATA%\BelreVia\belrevia.db.
+        var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelreVia");
+        Directory.CreateDirectory(dataFolder);
+
+        var services = new ServiceCollection();
+        services.AddSingleton<IPrintSettingsStore, JsonPrintSettingsStore>();
+        services.AddSingleton<IReceiptRenderer, TextReceiptRenderer>();
+        services.AddSingleton<IPrinterAdapter, WindowsSpoolerVerifyingPrinterAdapter>();
+        services.AddSingleton<IPosPrintingService, PosPrintingService>();
+        Services = services.BuildServiceProvider();
+    }
 }

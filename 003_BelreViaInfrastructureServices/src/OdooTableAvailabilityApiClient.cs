@@ -83,47 +83,7 @@ public class OdooTableAvailabilityApiClient : ITableAvailabilityApiClient
             // list.
             try
             {
-                // tableId falls back to "id", and the name falls back to "name", then the id, then
-                // an empty string.
-                var tableId = GetString(row, "tableId") ?? GetString(row, "id");
-                var floorId = GetString(row, "floorId");
-                var tableName = GetString(row, "tableName") ?? GetString(row, "name") ?? tableId ?? string.Empty;
-                var tableNumber = GetString(row, "tableNumber");
-                var reservedAt = GetDateTime(row, "reservedAt");
-                // Missing flags are derived in a chain. With no flags at all, a table is
-                // available, not reserved and not occupied. With only isAvailable false, it counts
-                // as both reserved and occupied.
-                var isAvailable = GetBool(row, "isAvailable") ?? true;
-                var isReserved = GetBool(row, "isReserved") ?? !isAvailable;
-                var isOccupied = GetBool(row, "isOccupied") ?? isReserved;
-
-                tables.Add(new PosTable
-                {
-                    Id = tableId ?? string.Empty,
-                    ExternalId = GetString(row, "externalId") ?? tableId ?? string.Empty,
-                    Name = tableName,
-                    TableId = tableId ?? string.Empty,
-                    TableName = tableName,
-                    TableNumber = tableNumber ?? string.Empty,
-                    FloorId = floorId ?? string.Empty,
-                    FloorName = GetString(row, "floorName") ?? string.Empty,
-                    IsAvailable = isAvailable,
-                    IsReserved = isReserved,
-                    IsOccupied = isOccupied,
-                    IsCurrentOrderTable = GetBool(row, "isCurrentOrderTable") ?? false,
-                    OccupiedByOrderNumber = GetString(row, "occupiedByOrderNumber") ?? string.Empty,
-                    OccupiedByExternalId = GetString(row, "occupiedByExternalId") ?? string.Empty,
-                    OccupyingPaymentStatus = GetString(row, "occupyingPaymentStatus")
-                        ?? GetString(row, "occupiedByPaymentStatus")
-                        ?? string.Empty,
-                    OccupyingOrderState = GetString(row, "occupyingOrderState")
-                        ?? GetString(row, "occupiedByState")
-                        ?? string.Empty,
-                    ReservedAt = reservedAt,
-                    CustomerName = GetString(row, "customerName") ?? string.Empty,
-                    PersonsCount = GetInt(row, "personsCount") ?? 0,
-                    TotalAmount = GetDecimal(row, "totalAmount") ?? 0m
-                });
+                tables.Add(ReadTable(row));
             }
             catch (Exception rowEx)
             {
@@ -136,6 +96,54 @@ public class OdooTableAvailabilityApiClient : ITableAvailabilityApiClient
         }
 
         return new TableAvailabilityResponse(businessDate, tables);
+    }
+
+    /// <summary>
+    /// Reads one table row; PosTableJsonConverter reads bootstrap and workstation tables with it too.
+    /// </summary>
+    internal static PosTable ReadTable(JsonElement row)
+    {
+        // tableId falls back to "id", and the name falls back to "name", then the id, then
+        // an empty string.
+        var tableId = GetString(row, "tableId") ?? GetString(row, "id");
+        var floorId = GetString(row, "floorId");
+        var tableName = GetString(row, "tableName") ?? GetString(row, "name") ?? tableId ?? string.Empty;
+        var tableNumber = GetString(row, "tableNumber");
+        var reservedAt = GetDateTime(row, "reservedAt");
+        // Missing flags are derived in a chain. With no flags at all, a table is
+        // available, not reserved and not occupied. With only isAvailable false, it counts
+        // as both reserved and occupied.
+        var isAvailable = GetBool(row, "isAvailable") ?? true;
+        var isReserved = GetBool(row, "isReserved") ?? !isAvailable;
+        var isOccupied = GetBool(row, "isOccupied") ?? isReserved;
+
+        return new PosTable
+        {
+            Id = tableId ?? string.Empty,
+            ExternalId = GetString(row, "externalId") ?? tableId ?? string.Empty,
+            Name = tableName,
+            TableId = tableId ?? string.Empty,
+            TableName = tableName,
+            TableNumber = tableNumber ?? string.Empty,
+            FloorId = floorId ?? string.Empty,
+            FloorName = GetString(row, "floorName") ?? string.Empty,
+            IsAvailable = isAvailable,
+            IsReserved = isReserved,
+            IsOccupied = isOccupied,
+            IsCurrentOrderTable = GetBool(row, "isCurrentOrderTable") ?? false,
+            OccupiedByOrderNumber = GetString(row, "occupiedByOrderNumber") ?? string.Empty,
+            OccupiedByExternalId = GetString(row, "occupiedByExternalId") ?? string.Empty,
+            OccupyingPaymentStatus = GetString(row, "occupyingPaymentStatus")
+                ?? GetString(row, "occupiedByPaymentStatus")
+                ?? string.Empty,
+            OccupyingOrderState = GetString(row, "occupyingOrderState")
+                ?? GetString(row, "occupiedByState")
+                ?? string.Empty,
+            ReservedAt = reservedAt,
+            CustomerName = GetString(row, "customerName") ?? string.Empty,
+            PersonsCount = GetInt(row, "personsCount") ?? 0,
+            TotalAmount = GetDecimal(row, "totalAmount") ?? 0m
+        };
     }
 
     /// <summary>

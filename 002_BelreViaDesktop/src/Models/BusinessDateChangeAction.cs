@@ -1,5 +1,4 @@
 using BelreVia.Application.Contracts.Api;
-using BelreVia.Core.Domain.Enums;
 
 namespace BelreVia.Desktop.Models;
 

@@ -9,8 +9,8 @@ namespace BelreVia.Desktop.Services;
     public interface ILocalOrderDraftService
     {
         LocalOrderDraft SaveDraft(LocalOrderDraft draft);
-        LocalOrderDraft GetDraft(string draftId);
-        LocalOrderDraft GetLatestActiveDraft();
+        LocalOrderDraft? GetDraft(string draftId);
+        LocalOrderDraft? GetLatestActiveDraft();
         IReadOnlyCollection<LocalOrderDraft> GetAllDrafts();
         bool HasUnsafeBusinessDayDrafts();
         void ResetBusinessDayCache();

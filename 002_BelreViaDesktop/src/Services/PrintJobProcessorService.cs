@@ -335,23 +335,23 @@ public class PrintJobProcessorService
     private static PreparationDeltaPrintLine ToPreparationDeltaLine(DeltaPrintItem item, bool isCancel)
     {
         // The section text set in BuildDeltaPrintItems decides the delta type. A cancel job marks
-        // every line as Void whatever its section, and any unknown section counts as NewItem.
+        // every line as Void whatever its section, and any unknown section counts as New.
         PreparationDeltaType deltaType = isCancel || item.Section == "VOID / REMOVED"
             ? PreparationDeltaType.Void
             : item.Section == "QTY INCREASED"
-                ? PreparationDeltaType.QuantityIncrease
+                ? PreparationDeltaType.Add
                 : item.Section == "QTY DECREASED"
-                    ? PreparationDeltaType.QuantityDecrease
+                    ? PreparationDeltaType.QuantityChange
                     : item.Section == "LINE NOTE CHANGED"
                         ? PreparationDeltaType.NoteModifierChange
                         : item.Section == "CONTEXT CHANGED"
                             ? PreparationDeltaType.OrderNoteChange
-                            : PreparationDeltaType.NewItem;
+                            : PreparationDeltaType.New;
         // The sign carries the direction. Voids and decreases are negative, note-only changes are
         // zero, and everything else is positive. For example, a decrease line with qty 2 gives -2.
         decimal changedQuantity = deltaType switch
         {
-            PreparationDeltaType.Void or PreparationDeltaType.QuantityDecrease => -Math.Abs(item.Line.Quantity),
+            PreparationDeltaType.Void or PreparationDeltaType.QuantityChange => -Math.Abs(item.Line.Quantity),
             PreparationDeltaType.NoteModifierChange or PreparationDeltaType.OrderNoteChange => 0,
             _ => Math.Abs(item.Line.Quantity)
         };
@@ -360,8 +360,8 @@ public class PrintJobProcessorService
         {
             DeltaType = deltaType,
             Line = item.Line,
-            PreviousQuantity = deltaType == PreparationDeltaType.NewItem ? 0 : item.Line.Quantity,
-            NewQuantity = deltaType is PreparationDeltaType.Void or PreparationDeltaType.QuantityDecrease ? 0 : item.Line.Quantity,
+            PreviousQuantity = deltaType == PreparationDeltaType.New ? 0 : item.Line.Quantity,
+            NewQuantity = deltaType is PreparationDeltaType.Void or PreparationDeltaType.QuantityChange ? 0 : item.Line.Quantity,
             ChangedQuantity = changedQuantity,
             PreviousLineNote = deltaType == PreparationDeltaType.NoteModifierChange ? item.Line.LineNote : string.Empty,
             PreviousOrderNote = deltaType == PreparationDeltaType.OrderNoteChange ? item.Line.LineNote : string.Empty,

@@ -5,19 +5,8 @@ using BelreVia.Application.Contracts.Api;
 using BelreVia.Desktop.Models;
 using BelreVia.Desktop.Services;
 using BelreVia.Desktop.Services.Printing;
-using BelreVia.Infrastructure.Options;
 
 namespace BelreVia.Desktop.ViewModels;
-
-public enum MainPosViewMode
-{
-    Catalog,
-    Orders,
-    Inbound,
-    Notifications,
-    Sync,
-    Settings
-}
 
 public partial class MainPosViewModel : INotifyPropertyChanged
 {

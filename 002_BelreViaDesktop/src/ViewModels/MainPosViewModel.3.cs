@@ -13,7 +13,6 @@ using BelreVia.Application.Contracts.Configuration;
 using BelreVia.Application.Contracts.Persistence;
 using BelreVia.Application.Contracts.Services;
 using BelreVia.Core.Entities;
-using BelreVia.Desktop.Commands;
 using BelreVia.Desktop.Models;
 using BelreVia.Desktop.Services;
 using BelreVia.Infrastructure.Services;

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using BelreVia.Desktop.Common;
 using BelreVia.Desktop.Models;
-using BelreVia.Desktop.Printing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
@@ -20,7 +19,6 @@ using BelreVia.Application.Contracts.Configuration;
 using BelreVia.Application.Contracts.Sync;
 using BelreVia.Application.UseCases.Dashboard;
 using BelreVia.Core.Entities;
-using BelreVia.Core.ValueObjects;
 
 namespace BelreVia.Desktop.ViewModels;
 

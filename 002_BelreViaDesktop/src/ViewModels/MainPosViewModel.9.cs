@@ -15,7 +15,6 @@ using BelreVia.Application.Contracts.Api;
 using BelreVia.Application.Contracts.Persistence;
 using BelreVia.Application.Contracts.Services;
 using BelreVia.Core.Entities;
-using BelreVia.Desktop.Commands;
 using BelreVia.Desktop.Models;
 using BelreVia.Desktop.Services;
 using BelreVia.Desktop.Services.Printing;

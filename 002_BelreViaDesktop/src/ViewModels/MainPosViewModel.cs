@@ -12,12 +12,10 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using BelreVia.Application.Common.Connectivity;
 using BelreVia.Application.Contracts.Api;
 using BelreVia.Application.Contracts.Configuration;
 using BelreVia.Application.Contracts.Persistence;
 using BelreVia.Application.Contracts.Services;
-using BelreVia.Application.Features.PosOrders.Common;
 using BelreVia.Core.Entities;
 using BelreVia.Desktop.Common;
 using BelreVia.Desktop.Models;
@@ -25,7 +23,6 @@ using BelreVia.Desktop.Services;
 using BelreVia.Desktop.Services.Printing;
 using Microsoft.Data.Sqlite;
 using SqliteParameter = Microsoft.Data.Sqlite.SqliteParameter;
-using ServiceOrderStatus = BelreVia.Application.Features.PosOrders.Common.OrderStatus;
 
 namespace BelreVia.Desktop.ViewModels;
 

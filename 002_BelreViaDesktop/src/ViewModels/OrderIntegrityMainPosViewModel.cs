@@ -232,8 +232,8 @@ public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
                         session.AccessToken,
                         new EmployeeCashierLoginRequest(
                             EmployeeId: dialog.SelectedEmployee.Id,
-                            PinSha1: ComputeSha1Hex(dialog.Pin),
-                            ExpectedSessionId: bootstrap.SessionId));
+                            PinHash: ComputeSha1Hex(dialog.Pin),
+                            SessionId: bootstrap.SessionId));
 
                     ApplyCashierStatus(session, response.Status);
                     await _localDatabase.SaveSessionAsync(session);

@@ -2,11 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using BelreVia.Application.Contracts.Api;
 using BelreVia.Core.Entities;
-using BelreVia.Core.Enums;
 using BelreVia.Infrastructure;
-using BelreVia.Desktop.Configuration;
 using BelreVia.Application.Contracts.Persistence;
-using BelreVia.Application.Contracts.Security;
 using BelreVia.Application.Contracts.Services;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -228,11 +225,11 @@ public partial class CallCenterWindow : Window
             var addIsPrimary = _addAddressPrimaryCheckBox?.IsChecked == true;
             var addLabel = _addAddressLabelTextBox?.Text?.Trim();
 
-            var createdAddress = await _callCenterClient!.SaveCustomerAddressForOrderAsync(
+            var createdAddress = await _callCenterClient!.AddCustomerAddressAsync(new CallCenterAddCustomerAddressRequest(
                 partnerId!,
+                addLabel ?? string.Empty,
                 rawAddress!,
-                addLabel,
-                addIsPrimary,
+                addIsPrimary),
                 _accessToken!);
 
             // Clearing the flag lets InstallAddAddressUi build the controls again the next time it

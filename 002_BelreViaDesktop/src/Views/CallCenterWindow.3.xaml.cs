@@ -10,9 +10,6 @@ using System;
 using BelreVia.Core.Entities;
 using BelreVia.Application.Contracts.Services;
 using BelreVia.Application.Contracts.Api;
-using BelreVia.Infrastructure.Security;
-using BelreVia.Application.Services;
-using BelreVia.Application.Contracts.Repositories;
 using BelreVia.Desktop.Converters;
 using System.Net.Http.Headers;
 

@@ -11,13 +11,17 @@ namespace BelreVia.Tests.Support;
 public sealed class StubHttpHandler : HttpMessageHandler
 {
     private readonly HttpStatusCode _status;
-    private readonly string _json;
 
     public StubHttpHandler(string json, HttpStatusCode status = HttpStatusCode.OK)
     {
-        _json = json;
+        Json = json;
         _status = status;
     }
+
+    /// <summary>
+    /// The JSON answered to the next requests; a test may change it between calls.
+    /// </summary>
+    public string Json { get; set; }
 
     public List<(HttpRequestMessage Request, string Body)> Requests { get; } = new();
 
@@ -29,7 +33,7 @@ public sealed class StubHttpHandler : HttpMessageHandler
     {
         var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
         Requests.Add((request, body));
-        return new HttpResponseMessage(_status) { Content = new StringContent(_json, Encoding.UTF8, "application/json") };
+        return new HttpResponseMessage(_status) { Content = new StringContent(Json, Encoding.UTF8, "application/json") };
     }
 
     public HttpClient CreateClient() => new(this) { BaseAddress = new Uri("http://backoffice.test/") };

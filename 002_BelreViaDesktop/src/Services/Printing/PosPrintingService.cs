@@ -1,5 +1,3 @@
-using BelreVia.Infrastructure.Printing;
-
 namespace BelreVia.Desktop.Services.Printing;
 
 public class PosPrintingService : IPosPrintingService

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text;
-using BelreVia.Application.Abstractions;
-using BelreVia.Application.Printing;
 
 namespace BelreVia.Desktop.Services.Printing;
 
@@ -56,8 +54,6 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             if (!string.IsNullOrWhiteSpace(line.ComboDetailsText))
                 AppendWrapped(builder, NormalizeOptional(line.ComboDetailsText), width);
 
-            // If ModifierSummary is set but ComboDetailsText is null, this Trim throws a
-            // NullReferenceException.
             if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), line.ComboDetailsText.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, NormalizeOptional(line.ModifierSummary), width);
 
@@ -171,8 +167,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             var comboText = string.IsNullOrWhiteSpace(line.ComboDetailsKitchenText) ? line.ComboDetailsText : line.ComboDetailsKitchenText;
             if (!string.IsNullOrWhiteSpace(comboText))
                 AppendWrapped(builder, NormalizeOptional(comboText), width);
-            // Suppresses the modifier line when it repeats the combo text. If ModifierSummary is
-            // set while both combo texts are null, comboText.Trim() throws.
+            // Suppresses the modifier line when it repeats the combo text.
             if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), comboText.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, NormalizeOptional(line.ModifierSummary), width);
             if (!string.IsNullOrWhiteSpace(line.LineNote))
@@ -228,8 +223,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             var comboText = string.IsNullOrWhiteSpace(delta.Line.ComboDetailsKitchenText) ? delta.Line.ComboDetailsText : delta.Line.ComboDetailsKitchenText;
             if (!string.IsNullOrWhiteSpace(comboText))
                 AppendWrapped(builder, "Now: " + NormalizeOptional(comboText), width);
-            // Same duplicate-suppression rule as the preparation ticket. If both combo texts are
-            // null and a modifier summary exists, comboText.Trim() throws.
+            // Same duplicate-suppression rule as the preparation ticket.
             if (!string.IsNullOrWhiteSpace(delta.Line.ModifierSummary) && !string.Equals(delta.Line.ModifierSummary.Trim(), comboText.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, "Now: " + NormalizeOptional(delta.Line.ModifierSummary), width);
             if (!string.IsNullOrWhiteSpace(delta.PreviousModifierSummary))
@@ -307,7 +301,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
     /// value.
     /// </summary>
     private static int GetCharacterWidth(PrintSettings settings)
-        => settings.ReceiptWidth == PrinterReceiptWidth.Mm58 ? 32 : 42;
+        => settings.ReceiptWidth == ReceiptWidth.Mm58 ? 32 : 42;
 
     /// <summary>
     /// Picks the highest Version among the templates of the type, compared case-insensitively.

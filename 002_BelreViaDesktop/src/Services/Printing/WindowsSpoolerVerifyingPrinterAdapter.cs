@@ -1,6 +1,4 @@
 using System.Printing;
-using BelreVia.Application.Abstractions;
-using BelreVia.Application.Printing;
 
 namespace BelreVia.Desktop.Services.Printing;
 
