@@ -1,6 +1,9 @@
 using System.IO;
 using System.Windows;
+using BelreVia.Application.Contracts.Persistence;
+using BelreVia.Desktop.Services;
 using BelreVia.Desktop.Services.Printing;
+using BelreVia.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -31,10 +34,15 @@ public partial class App : System.Windows.Application
         Directory.CreateDirectory(dataFolder);
 
         var services = new ServiceCollection();
+        services.AddBelreViaInfrastructure(configuration, Path.Combine(dataFolder, "belrevia.db"));
         services.AddSingleton<IPrintSettingsStore, JsonPrintSettingsStore>();
         services.AddSingleton<IReceiptRenderer, TextReceiptRenderer>();
         services.AddSingleton<IPrinterAdapter, WindowsSpoolerVerifyingPrinterAdapter>();
         services.AddSingleton<IPosPrintingService, PosPrintingService>();
+        services.AddSingleton<PrintJobProcessorService>();
+        services.AddSingleton<PreparationPrintConfigRefreshService>();
         Services = services.BuildServiceProvider();
+
+        await Services.GetRequiredService<ILocalDatabase>().InitializeAsync();
     }
 }

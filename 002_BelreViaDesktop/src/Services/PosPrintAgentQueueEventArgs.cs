@@ -31,8 +31,8 @@ namespace BelreVia.Desktop.Services
         public PrintJobFailureEventArgs(
             PrintJobDto job,
             Exception printException,
-            Exception failAckException,
-            string failEndpointMessage,
+            Exception? failAckException,
+            string? failEndpointMessage,
             string? payloadSummary = null,
             string? printerName = null)
         {
@@ -54,7 +54,7 @@ namespace BelreVia.Desktop.Services
         /// Kept apart from PrintException so a handler can tell the print error from the error
         /// reporting the failure.
         /// </summary>
-        public Exception FailAckException { get; }
+        public Exception? FailAckException { get; }
 
         public string FailEndpointMessage { get; }
 
