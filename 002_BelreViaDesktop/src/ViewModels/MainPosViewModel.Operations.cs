@@ -231,7 +231,7 @@ public partial class MainPosViewModel
             LastSyncMessage = $"Print job {e.Job.OrderRef} failed: {e.PrintException.Message}";
             ShowBackendOperationError(
                 "Print Job Error",
-                $"POS Express could not print job {e.Job.OrderRef} on {e.PrinterName}.",
+                $"POS Express could not print job {e.Job.OrderRef} on {e.PrinterName ?? "its printer"}.",
                 e.PrintException);
         });
         _printJobProcessorService.PrintJobWarning += (_, e) => RunOnUi(() => LastSyncMessage = e.WarningMessage);
@@ -500,7 +500,6 @@ public partial class MainPosViewModel
             SaveCurrentDraft();
             await AutoPrintPreparationDeltaForCurrentDraftAsync();
             await QueueCurrentDraftForSyncAsync("order_update");
-            TriggerAutoSync();
         }
         finally
         {

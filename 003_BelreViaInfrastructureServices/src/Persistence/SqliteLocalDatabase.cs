@@ -129,10 +129,18 @@ public class SqliteLocalDatabase : ILocalDatabase
     public Task ClearUnsafeLocalOrdersAsync(CancellationToken cancellationToken = default) =>
         ExecuteAsync("DELETE FROM local_orders WHERE remote_order_id IS NULL", cancellationToken);
 
+    /// <summary>
+    /// Queuing an order id again (the same draft after a payment or an update) replaces the stored
+    /// order and puts it back in the queue as never attempted.
+    /// </summary>
     public async Task<LocalOrder> CreateLocalOrderAsync(LocalOrder order, CancellationToken cancellationToken = default)
     {
         await ExecuteAsync(
-            "INSERT INTO local_orders (id, created_at_ticks, sync_state, order_json) VALUES ($id, $created, $state, $json)",
+            """
+            INSERT INTO local_orders (id, created_at_ticks, sync_state, order_json) VALUES ($id, $created, $state, $json)
+            ON CONFLICT(id) DO UPDATE SET sync_state = excluded.sync_state, order_json = excluded.order_json,
+                remote_order_id = NULL, last_error = NULL, sync_attempts = 0, last_attempt_ticks = NULL, next_attempt_ticks = NULL
+            """,
             cancellationToken,
             ("$id", order.Id.ToString()),
             ("$created", order.CreatedAtUtc.Ticks),

@@ -107,6 +107,10 @@ public class UseCaseTests : IDisposable
         Assert.Equal((1, 1, 0), (result.Total, result.Succeeded, result.Failed));
         Assert.Empty(await db.GetPendingOrdersAsync());
         Assert.Equal(0, (await db.GetUnsafeLocalOrderSummaryAsync()).Count);
+
+        // The screen queues the same order again after a payment or an update.
+        await db.CreateLocalOrderAsync(order);
+        Assert.Equal(order.Id, Assert.Single(await db.GetPendingOrdersAsync()).Id);
     }
 
     [Fact]
