@@ -3,6 +3,7 @@ using System.Windows;
 using BelreVia.Application.Contracts.Persistence;
 using BelreVia.Desktop.Services;
 using BelreVia.Desktop.Services.Printing;
+using BelreVia.Desktop.Views;
 using BelreVia.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -44,5 +45,6 @@ public partial class App : System.Windows.Application
         Services = services.BuildServiceProvider();
 
         await Services.GetRequiredService<ILocalDatabase>().InitializeAsync();
+        new LoginWindow().Show();
     }
 }
