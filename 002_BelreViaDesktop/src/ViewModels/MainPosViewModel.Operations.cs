@@ -72,9 +72,10 @@ public partial class MainPosViewModel
         try
         {
             var result = localOrderId is null ? await useCase.ExecuteDueAsync() : await useCase.ExecuteAsync(localOrderId);
+            var drafts = _draftService.GetAllDrafts();
             foreach (var outcome in result.Outcomes ?? [])
             {
-                var draft = _draftService.GetAllDrafts().FirstOrDefault(x => Guid.TryParse(x.DraftId, out var id) && id == outcome.LocalOrderId);
+                var draft = drafts.FirstOrDefault(x => Guid.TryParse(x.DraftId, out var id) && id == outcome.LocalOrderId);
                 if (draft is null) continue;
                 _draftService.UpdateDraftState(draft.DraftId, outcome.SyncState);
                 if (_currentDraftId == draft.DraftId) OrderState = outcome.SyncState;
