@@ -34,20 +34,22 @@ namespace BelreVia.Desktop.ViewModels
             var drafts = filteredDrafts.OrderByDescending(x => x.UpdatedAtUtc).ToList();
             foreach (var draft in drafts)
             {
-                LocalDrafts.Add(new LocalOrderDraftListItem
-                {
-                    DraftId = draft.DraftId,
-                    OrderNumber = draft.OrderNumber,
-                    OrderTypeName = draft.OrderTypeName,
-                    State = draft.State,
-                    PaymentStatus = draft.PaymentStatus,
-                    VoidReason = draft.VoidReason,
-                    Total = draft.Total,
-                    LineCount = draft.Lines.Count,
-                    UpdatedAtUtc = draft.UpdatedAtUtc
-                });
+                LocalDrafts.Add(ToDraftListItem(draft));
             }
         }
+
+        private static LocalOrderDraftListItem ToDraftListItem(LocalOrderDraft draft) => new LocalOrderDraftListItem
+        {
+            DraftId = draft.DraftId,
+            OrderNumber = draft.OrderNumber,
+            OrderTypeName = draft.OrderTypeName,
+            State = draft.State,
+            PaymentStatus = draft.PaymentStatus,
+            VoidReason = draft.VoidReason,
+            Total = draft.Total,
+            LineCount = draft.Lines.Count,
+            UpdatedAtUtc = draft.UpdatedAtUtc
+        };
 
         private void OpenDraft(object? parameter)
         {

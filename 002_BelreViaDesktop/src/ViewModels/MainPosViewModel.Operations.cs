@@ -20,8 +20,6 @@ public partial class MainPosViewModel
 {
     private static readonly TimeSpan AutoSyncInterval = TimeSpan.FromSeconds(20);
 
-    // ---- Sync ----
-
     /// <summary>
     /// Started once. Each pass runs when TriggerAutoSync signals or when the interval elapses.
     /// </summary>
@@ -78,11 +76,11 @@ public partial class MainPosViewModel
                 var draft = drafts.FirstOrDefault(x => Guid.TryParse(x.DraftId, out var id) && id == outcome.LocalOrderId);
                 if (draft is null) continue;
                 _draftService.UpdateDraftState(draft.DraftId, outcome.SyncState);
+                (draft.State, draft.UpdatedAtUtc) = (outcome.SyncState, DateTime.UtcNow);
                 if (_currentDraftId == draft.DraftId) OrderState = outcome.SyncState;
             }
 
-            LoadSyncQueueList();
-            UpdateSyncStatusCounts(result);
+            LoadSyncQueueList(result, drafts);
             return result;
         }
         finally
@@ -184,44 +182,35 @@ public partial class MainPosViewModel
         return orderId;
     }
 
-    private void LoadSyncQueueList()
+    /// <summary>
+    /// Reads the drafts once (unless given) for both the list and the counts.
+    /// </summary>
+    private void LoadSyncQueueList(SyncQueuedOrdersResult? result = null, IReadOnlyCollection<LocalOrderDraft>? drafts = null)
     {
+        drafts ??= _draftService.GetAllDrafts();
         SyncQueueOrders.Clear();
-        foreach (var draft in _draftService.GetAllDrafts()
+        foreach (var draft in drafts
                      .Where(x => x.Lines.Count > 0 && x.State is "SyncPending" or "SyncInProgress" or "SyncFailed")
                      .OrderByDescending(x => x.UpdatedAtUtc))
         {
-            SyncQueueOrders.Add(new LocalOrderDraftListItem
-            {
-                DraftId = draft.DraftId,
-                OrderNumber = draft.OrderNumber,
-                OrderTypeName = draft.OrderTypeName,
-                State = draft.State,
-                PaymentStatus = draft.PaymentStatus,
-                VoidReason = draft.VoidReason,
-                Total = draft.Total,
-                LineCount = draft.Lines.Count,
-                UpdatedAtUtc = draft.UpdatedAtUtc
-            });
+            SyncQueueOrders.Add(ToDraftListItem(draft));
         }
 
-        UpdateSyncStatusCounts(null);
+        UpdateSyncStatusCounts(result, drafts);
     }
 
     /// <summary>
     /// Counts come from the drafts; a result that handled any order also becomes the last sync
     /// message.
     /// </summary>
-    private void UpdateSyncStatusCounts(SyncQueuedOrdersResult? result)
+    private void UpdateSyncStatusCounts(SyncQueuedOrdersResult? result, IReadOnlyCollection<LocalOrderDraft>? drafts = null)
     {
-        var drafts = _draftService.GetAllDrafts();
+        drafts ??= _draftService.GetAllDrafts();
         SyncPendingCount = drafts.Count(x => x.State is "SyncPending" or "SyncInProgress");
         SyncFailedCount = drafts.Count(x => x.State == "SyncFailed");
         if (result is { Total: > 0 })
             LastSyncMessage = $"Sync: {result.Succeeded} synced, {result.Failed} failed · {string.Join(" | ", result.Messages)}";
     }
-
-    // ---- Printing ----
 
     private void StartPrintJobPollingWorker()
     {
@@ -283,7 +272,6 @@ public partial class MainPosViewModel
         if (_printingService is null) return;
         var settings = _printingService.Settings;
         PrintSettingsEnabled = settings.Enabled;
-        PrintSettingsPrinterName = settings.PrinterName;
         PrintSettingsReceiptWidth = settings.ReceiptWidth;
         PrintSettingsCopies = settings.Copies;
         PrintSettingsAutoPrintAfterSale = settings.AutoPrintAfterSale;
@@ -299,6 +287,7 @@ public partial class MainPosViewModel
         foreach (var printer in settings.PreparationPrinters) PreparationPrinters.Add(printer);
         AvailablePrinterNames.Clear();
         foreach (var printerName in _printingService.GetAvailablePrinters()) AvailablePrinterNames.Add(printerName);
+        PrintSettingsPrinterName = settings.PrinterName;
         OnPropertyChanged(nameof(IsReceiptReprintEnabled));
         OnPropertyChanged(nameof(ReceiptReprintStatusMessage));
     }
@@ -613,8 +602,6 @@ public partial class MainPosViewModel
         };
     }
 
-    // ---- Inbound call-center orders ----
-
     private void StartCallCenterOrderPollingWorker()
     {
         if (_branchCallCenterOrdersApiClient is null || _callCenterOrderPollingTask is not null) return;
@@ -637,7 +624,7 @@ public partial class MainPosViewModel
                     if (!string.IsNullOrWhiteSpace(token))
                         ObserveCallCenterOrderNotifications(await _branchCallCenterOrdersApiClient!.GetOrdersAsync(token, cancellationToken), "polling");
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     Debug.WriteLine($"BelreVia call-center order polling failed: {ex}");
                 }
@@ -734,12 +721,10 @@ public partial class MainPosViewModel
             var token = await GetAccessTokenAsync();
             if (string.IsNullOrWhiteSpace(token)
                 || !await EnsureInboundOrderFreshAsync(token, "agent assignment")
-                || !await AssignInboundDeliveryAgentCoreAsync(token, refreshAfterAssignment: false))
+                || !await AssignInboundDeliveryAgentCoreAsync(token, refreshAfterAssignment: true))
             {
                 return;
             }
-
-            await ReloadSelectedInboundOrderAsync(token);
         }
 
         if (CanShipInboundDeliveryOrder) await UpdateInboundFulfillmentAsync("ship");
@@ -803,15 +788,11 @@ public partial class MainPosViewModel
         return session?.AccessToken ?? string.Empty;
     }
 
-    // ---- Helpers ----
-
     private void ShowBackendOperationError(string title, string explanation, Exception ex)
     {
         RunOnUi(() =>
         {
-            var app = Application.Current;
-            var owner = app?.Windows.OfType<MainPosWindow>().FirstOrDefault(window => window.IsVisible) ?? app?.MainWindow;
-            _errorDialogService.ShowError(owner!, title, explanation, ex.ToString());
+            _errorDialogService.ShowError(ResolvePaymentDialogOwner(null!)!, title, explanation, ex.ToString());
         });
     }
 

@@ -3,7 +3,9 @@ using BelreVia.Application.Contracts.Persistence;
 using BelreVia.Application.UseCases.Dashboard;
 using BelreVia.Application.UseCases.Orders;
 using BelreVia.Core.Entities;
+using BelreVia.Application.Contracts.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace BelreVia.Desktop.ViewModels;
 
@@ -17,7 +19,9 @@ public class MainWindowViewModel : BaseViewModel
     private readonly SyncQueuedOrdersUseCase _syncQueuedOrdersUseCase = App.Services.GetRequiredService<SyncQueuedOrdersUseCase>();
     private readonly ILocalDatabase _localDatabase = App.Services.GetRequiredService<ILocalDatabase>();
     private IReadOnlyList<Product> _allProducts = Array.Empty<Product>();
+    private readonly DeviceOptions? _deviceOptions = App.Services.GetService<IOptions<DeviceOptions>>()?.Value;
     private UserSession? _session;
+    private BranchProfile? _branch;
     private Category? _selectedCategory;
     private string _statusMessage = "Ready";
 
@@ -53,6 +57,7 @@ public class MainWindowViewModel : BaseViewModel
     {
         var snapshot = await _loadDashboardUseCase.ExecuteAsync();
         _session = snapshot.Session;
+        _branch = snapshot.Branch;
         _allProducts = snapshot.Products;
         Categories.Clear();
         Categories.Add(new Category { Name = "All" });
@@ -141,8 +146,12 @@ public class MainWindowViewModel : BaseViewModel
             BranchCode = _session?.BranchCode ?? string.Empty,
             CashierUsername = _session?.Username ?? string.Empty,
             CashierName = _session?.CashierName ?? string.Empty,
+            CashierShiftId = _session?.CashierShiftId ?? 0,
+            WorkstationId = _deviceOptions?.Code ?? string.Empty,
+            BusinessDate = _branch?.BusinessDate ?? string.Empty,
             SessionId = _session?.SessionId ?? 0,
             SessionName = _session?.SessionName ?? string.Empty,
+            SessionOpenedAt = _session?.SessionOpenedAt,
             FulfillmentMode = SelectedFulfillmentMode,
             SubtotalAmount = total,
             TotalAmount = total,

@@ -73,6 +73,7 @@ public class UseCaseTests : IDisposable
         Assert.Equal((3, 4), (result.CategoryCount, result.ProductCount));
         Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), snapshot.Branch!.BusinessDate);
         Assert.Equal(["Beef Burger", "Chicken Sandwich", "French Fries", "Cola 330ml"], snapshot.Products.Select(x => x.Name));
+        Assert.All(snapshot.Products, product => Assert.True(product.IsAvailable));
         Assert.Equal((3, 2, 0), (snapshot.Categories.Count, snapshot.PaymentMethods.Count, snapshot.PendingQueueCount));
     }
 

@@ -11,5 +11,5 @@ public class ComboOption
     public decimal ProductPrice { get; set; }
     public decimal ExtraPrice { get; set; }
     public int Sequence { get; set; }
-    public bool IsAvailable { get; set; }
+    public bool IsAvailable { get; set; } = true;
 }

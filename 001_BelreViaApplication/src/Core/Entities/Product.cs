@@ -11,7 +11,7 @@ public class Product
     public string Sku { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public decimal Price { get; set; }
-    public bool IsAvailable { get; set; }
+    public bool IsAvailable { get; set; } = true;
     public string? ImageUrl { get; set; }
     public decimal TaxRatePercent { get; set; }
     public string TaxIds { get; set; } = string.Empty;
