@@ -239,7 +239,10 @@ public partial class CallCenterWindow : Window
             // SelectCustomer runs before PopulateServiceContext so the freshly fetched context,
             // which includes the new address, is applied last and is not overwritten by the
             // reselect.
-            SelectCustomer(_selectedCustomer);
+            var addresses = createdAddress.Addresses ?? [.. _selectedCustomer.Addresses ?? [], createdAddress.Address];
+            SelectCustomer(_selectedCustomer with { Addresses = addresses });
+            _selectedAddress = addresses.FirstOrDefault(address => address.Id == createdAddress.Address.Id) ?? createdAddress.Address;
+            if (_customerAddressComboBox is not null) _customerAddressComboBox.SelectedItem = _selectedAddress;
             PopulateServiceContext(_customerServiceContext);
 
             StatusText.Text = "Address saved and selected.";

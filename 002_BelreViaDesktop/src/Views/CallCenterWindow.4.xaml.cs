@@ -382,7 +382,7 @@ public partial class CallCenterWindow : Window
         if (CartList.SelectedItem is not CallCenterCartLine line) return;
         // A line at quantity 1 is removed instead of dropping to zero, so the cart never holds a
         // line with a zero or negative quantity.
-        if (line.Qty <= 1) _cart.Remove(line);
+        if (line.Qty <= 1) { _cart.Remove(line); ForgetCallCenterCartLine(line); }
         else line.Qty -= 1;
         RefreshCartList();
         UpdateCartTotal();
@@ -390,7 +390,7 @@ public partial class CallCenterWindow : Window
 
     private void RemoveCart_Click(object sender, RoutedEventArgs e)
     {
-        if (CartList.SelectedItem is CallCenterCartLine line) _cart.Remove(line);
+        if (CartList.SelectedItem is CallCenterCartLine line) { _cart.Remove(line); ForgetCallCenterCartLine(line); }
         UpdateCartTotal();
     }
 

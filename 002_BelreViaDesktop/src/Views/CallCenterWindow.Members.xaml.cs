@@ -50,6 +50,15 @@ public partial class CallCenterWindow : Window
 
     private Brush FindBrush(string key) => (Brush)FindResource(key);
 
+    private void LineNote_Click(object sender, RoutedEventArgs e)
+    {
+        if (CartList.SelectedItem is not CallCenterCartLine line) return;
+        var dialog = new TextInputDialog("Line Note - " + line.Name, GetCallCenterLineNote(line)) { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        SetCallCenterLineNote(line, dialog.ResultText);
+        RefreshCartList();
+    }
+
     private Button CreateCategoryCard(Category category, int productCount)
     {
         var button = CatalogCard(category.ImageUrl, category.Name, $"{productCount} item(s)");
@@ -143,11 +152,14 @@ public partial class CallCenterWindow : Window
         public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
     }
 
+    /// <summary>
+    /// Gets the whole row; placeholder strings pass through as they are.
+    /// </summary>
     private sealed class ComplaintContextDisplayConverter : IValueConverter
     {
-        public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is ComplaintSummaryDto complaint
+        public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is ServiceComplaintRow { Complaint: var complaint }
             ? string.Join(" · ", new[] { complaint.State, complaint.Priority, complaint.CategoryName, complaint.BranchName, complaint.CallCenterOrderName, complaint.PosOrderName, complaint.CreatedAt }.Where(part => !string.IsNullOrWhiteSpace(part)))
-            : string.Empty;
+            : value?.ToString() ?? string.Empty;
 
         public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
     }

@@ -81,7 +81,7 @@ public partial class CallCenterWindow : Window
         root.AppendChild(title);
 
         var details = new FrameworkElementFactory(typeof(TextBlock));
-        details.SetBinding(TextBlock.TextProperty, new Binding("Complaint") { Converter = new ComplaintContextDisplayConverter() });
+        details.SetBinding(TextBlock.TextProperty, new Binding { Converter = new ComplaintContextDisplayConverter() });
         details.SetValue(TextBlock.FontSizeProperty, 11d);
         details.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
         details.SetValue(TextBlock.ForegroundProperty, new SolidColorBrush(Color.FromRgb(71, 85, 105)));

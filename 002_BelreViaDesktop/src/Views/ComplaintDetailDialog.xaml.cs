@@ -1,6 +1,8 @@
 using System.Windows;
 using BelreVia.Application.Contracts.Api;
 using BelreVia.Application.Contracts.Services;
+using BelreVia.Desktop.Models;
+using BelreVia.Desktop.Services;
 
 namespace BelreVia.Desktop.Views;
 
@@ -77,6 +79,25 @@ public partial class ComplaintDetailDialog : Window
             return;
         }
 
+        // Reopening goes ahead only with a manager's approval token.
+        var approvalToken = string.Empty;
+        if (targetState == "reopened")
+        {
+            var reason = "Reopen complaint " + _complaint.Name;
+            var approvalService = new OdooManagerApprovalService();
+            var approvalDialog = new ManagerApprovalDialog(reason, 0m, 0m, credential => approvalService.ApproveAsync(
+                new ManagerApprovalRequest("complaint:" + _complaint.Id, "complaint_reopen", reason, 0m, 0m, 0m, credential)),
+                ManagerApprovalPurpose.ComplaintReopen) { Owner = this };
+            if (approvalDialog.ShowDialog() != true || approvalDialog.ApprovalResult?.Approved != true
+                || string.IsNullOrWhiteSpace(approvalDialog.ApprovalResult.ApprovalToken))
+            {
+                StatusText.Text = "Reopen cancelled or manager approval rejected.";
+                return;
+            }
+
+            approvalToken = approvalDialog.ApprovalResult.ApprovalToken;
+        }
+
         await SaveAsync(() => _client.TransitionComplaintAsync(
             new ComplaintTransitionRequest(
                 _complaint.Id,
@@ -85,7 +106,8 @@ public partial class ComplaintDetailDialog : Window
                 ResolutionTypeComboBox.SelectedValue as string ?? string.Empty,
                 ResolutionNoteTextBox.Text.Trim(),
                 ResolutionReferenceTextBox.Text.Trim(),
-                OperatorUsername: _operatorUsername),
+                approvalToken,
+                _operatorUsername),
             _accessToken));
     }
 

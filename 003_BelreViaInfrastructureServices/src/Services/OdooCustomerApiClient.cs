@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using BelreVia.Application.Contracts.Api;
 using BelreVia.Application.Contracts.Configuration;
 using BelreVia.Application.Contracts.Services;
@@ -11,6 +12,11 @@ namespace BelreVia.Infrastructure.Services;
 /// </summary>
 public class OdooCustomerApiClient : ICustomerApiClient
 {
+    /// <summary>
+    /// Web defaults plus the call-center clients' converter, so a phone or address sent as false reads as empty.
+    /// </summary>
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { Converters = { new FalseOrEmptyStringJsonConverter() } };
+
     private readonly HttpClient _httpClient;
     private readonly ApiOptions _apiOptions;
     private readonly DeviceOptions _deviceOptions;
@@ -27,7 +33,7 @@ public class OdooCustomerApiClient : ICustomerApiClient
         using var message = CreateRequest(HttpMethod.Get, $"api/belrevia/customers/search?query={Uri.EscapeDataString(query)}", accessToken);
         using var response = await _httpClient.SendAsync(message, cancellationToken);
         await response.EnsureOdooSuccessAsync("Odoo customer search", cancellationToken);
-        var result = await response.Content.ReadFromJsonAsync<CustomerSearchResponse>(cancellationToken);
+        var result = await response.Content.ReadFromJsonAsync<CustomerSearchResponse>(JsonOptions, cancellationToken);
         return result?.Customers ?? Array.Empty<CustomerDto>();
     }
 
@@ -37,7 +43,7 @@ public class OdooCustomerApiClient : ICustomerApiClient
         message.Content = JsonContent.Create(request);
         using var response = await _httpClient.SendAsync(message, cancellationToken);
         await response.EnsureOdooSuccessAsync("Odoo customer create", cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CreateCustomerResponse>(cancellationToken)
+        return await response.Content.ReadFromJsonAsync<CreateCustomerResponse>(JsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Empty create-customer response from POS Express backend.");
     }
 

@@ -182,20 +182,20 @@ public class OdooApiClientTests
     [Fact]
     public async Task Customers_are_searched_and_created()
     {
-        var (handler, client) = Make<OdooCustomerApiClient>("""{"customers":[{"id":"2","partnerId":"2","name":"Ali Badr","phone":"0100","address":"Main St"}]}""");
+        var (handler, client) = Make<OdooCustomerApiClient>("""{"customers":[{"id":"2","partnerId":"2","name":"Ali Badr","phone":false,"address":"Main St"}]}""");
 
         var found = await client.SearchCustomersAsync("ali b", "token-1");
 
         handler.AssertOdooRequest(HttpMethod.Get, "/api/belrevia/customers/search");
         Assert.Contains("query=ali%20b", handler.LastRequest.RequestUri!.Query);
-        Assert.Equal(("Ali Badr", "0100"), (found.Single().Name, found.Single().Phone));
+        Assert.Equal(("Ali Badr", ""), (found.Single().Name, found.Single().Phone));
 
-        handler.Json = """{"customer":{"id":"3","partnerId":"3","name":"Sara","phone":"0111","address":null},"created":true}""";
+        handler.Json = """{"customer":{"id":"3","partnerId":"3","name":"Sara","phone":"0111","address":false},"created":true}""";
         var created = await client.CreateCustomerAsync(new CreateCustomerRequest("Sara", "0111", null), "token-1");
 
         handler.AssertOdooRequest(HttpMethod.Post, "/api/belrevia/customers/create");
         Assert.Equal("""{"name":"Sara","phone":"0111","address":null}""", handler.LastBody);
-        Assert.Equal(("3", true), (created.Customer.Id, created.Created));
+        Assert.Equal(("3", "", true), (created.Customer.Id, created.Customer.Address, created.Created));
     }
 
     [Fact]
