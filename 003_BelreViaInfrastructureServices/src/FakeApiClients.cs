@@ -212,6 +212,8 @@ public class FakeTableAvailabilityApiClient : ITableAvailabilityApiClient
 
 internal sealed class FalseOrEmptyStringJsonConverter : JsonConverter<string>
 {
+    public override bool HandleNull => true;
+
     public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         => reader.TokenType switch
         {

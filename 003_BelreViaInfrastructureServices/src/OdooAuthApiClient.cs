@@ -37,7 +37,7 @@ public class OdooAuthApiClient : IAuthApiClient
         };
         // Login uses no bearer token, so it sets the database header directly instead of going
         // through AddHeaders.
-        message.Headers.Add("X-Odoo-Database", _apiOptions.Database);
+        message.Headers.Add("X-Odoo-Database", effectiveRequest.Database);
 
         using var response = await _httpClient.SendAsync(message, cancellationToken);
         var rawBody = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -247,11 +247,12 @@ public class OdooAuthApiClient : IAuthApiClient
         {
             using var document = JsonDocument.Parse(rawBody);
             // "message" is checked before "error", so when both are present and non-empty,
-            // "message" wins. A property whose value is not a string makes GetString throw
-            // InvalidOperationException, which is not caught here.
+            // "message" wins. A root that is not an object, or a value that is not a string, is skipped.
             foreach (var propertyName in new[] { "message", "error" })
             {
-                if (document.RootElement.TryGetProperty(propertyName, out var property))
+                if (document.RootElement.ValueKind == JsonValueKind.Object
+                    && document.RootElement.TryGetProperty(propertyName, out var property)
+                    && property.ValueKind == JsonValueKind.String)
                 {
                     var value = property.GetString();
                     if (!string.IsNullOrWhiteSpace(value))

@@ -86,7 +86,7 @@ public class PrintJobProcessorService
                 printedCount++;
                 printedRefs.Add(JobRef(job));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 failedCount++;
                 failedRefs.Add(JobRef(job));
@@ -148,11 +148,11 @@ public class PrintJobProcessorService
             ? _printingService.BuildRoutedTickets(order)
             : Array.Empty<RoutedPrintTicket>();
 
-        // Strict routing applies only when lines carry route metadata and the job does not allow
-        // fallback. If no line matched any route, the job fails. If some lines matched, only the
+        // Strict routing applies only to kitchen or preparation jobs whose lines carry route
+        // metadata and that do not allow fallback. If no line matched any route, the job fails. If some lines matched, only the
         // routed tickets print, and the unmatched items are reported as a warning rather than
         // silently sent to the default printer.
-        if (HasRouteMetadata(order.Lines) && !job.AllowRoutingFallback)
+        if (isKitchenOrPreparationJob && HasRouteMetadata(order.Lines) && !job.AllowRoutingFallback)
         {
             IReadOnlyList<PosPrintLine> unmatchedLines = FindUnmatchedLines(order.Lines, routedTickets);
             if (unmatchedLines.Any() && !routedTickets.Any())
@@ -356,12 +356,15 @@ public class PrintJobProcessorService
             _ => Math.Abs(item.Line.Quantity)
         };
 
+        bool isQuantityChange = deltaType is PreparationDeltaType.Add or PreparationDeltaType.QuantityChange;
         return new PreparationDeltaPrintLine
         {
             DeltaType = deltaType,
             Line = item.Line,
-            PreviousQuantity = deltaType == PreparationDeltaType.New ? 0 : item.Line.Quantity,
-            NewQuantity = deltaType is PreparationDeltaType.Void or PreparationDeltaType.QuantityChange ? 0 : item.Line.Quantity,
+            // Increases and decreases carry their own before and after quantities, since the line
+            // quantity holds only the change.
+            PreviousQuantity = deltaType == PreparationDeltaType.New ? 0 : isQuantityChange ? item.PreviousQuantity : item.Line.Quantity,
+            NewQuantity = isQuantityChange ? item.NewQuantity : deltaType == PreparationDeltaType.Void ? 0 : item.Line.Quantity,
             ChangedQuantity = changedQuantity,
             PreviousLineNote = deltaType == PreparationDeltaType.NoteModifierChange ? item.Line.LineNote : string.Empty,
             PreviousOrderNote = deltaType == PreparationDeltaType.OrderNoteChange ? item.Line.LineNote : string.Empty,
@@ -383,12 +386,12 @@ public class PrintJobProcessorService
 
         foreach (JsonElement line in ReadDeltaLines(job.Delta, "increasedLines"))
         {
-            yield return new DeltaPrintItem("QTY INCREASED", ToPrintLine(line, "increased", useChangedQuantity: true));
+            yield return new DeltaPrintItem("QTY INCREASED", ToPrintLine(line, "increased", useChangedQuantity: true), ReadDecimal(line, "previousQty"), ReadDecimal(line, "qty", "quantity"));
         }
 
         foreach (JsonElement line in ReadDeltaLines(job.Delta, "decreasedLines"))
         {
-            yield return new DeltaPrintItem("QTY DECREASED", ToPrintLine(line, "decreased", useChangedQuantity: true));
+            yield return new DeltaPrintItem("QTY DECREASED", ToPrintLine(line, "decreased", useChangedQuantity: true), ReadDecimal(line, "previousQty"), ReadDecimal(line, "qty", "quantity"));
         }
 
         foreach (JsonElement line in ReadDeltaLines(job.Delta, "changedLineNotes"))
@@ -718,7 +721,7 @@ public class PrintJobProcessorService
             {
                 DeltaPrintItem first = group.First();
                 PosPrintLine aggregatedLine = AggregatePrintLines(group.Select(x => x.Line)).First();
-                return new DeltaPrintItem(first.Section, aggregatedLine);
+                return new DeltaPrintItem(first.Section, aggregatedLine, group.Sum(x => x.PreviousQuantity), group.Sum(x => x.NewQuantity));
             });
     }
 
@@ -840,7 +843,7 @@ public class PrintJobProcessorService
             : string.Join(", ", hintedPrinters);
     }
 
-    private sealed record DeltaPrintItem(string Section, PosPrintLine Line);
+    private sealed record DeltaPrintItem(string Section, PosPrintLine Line, decimal PreviousQuantity = 0, decimal NewQuantity = 0);
 
     private sealed record PrintJobProcessResult(IReadOnlyList<PrintResult> Results, string WarningMessage = "");
 }

@@ -25,8 +25,8 @@ namespace BelreVia.Desktop.ViewModels;
 
 public class LoginViewModel : BaseViewModel
 {
-    private string _username = "cashier";
-    private string _password = "1234";
+    private string _username = string.Empty;
+    private string _password = string.Empty;
     private string _statusMessage = "Ready";
     private bool _isLoading = false;
     private readonly IErrorDialogService _errorDialogService = new WpfErrorDialogService();

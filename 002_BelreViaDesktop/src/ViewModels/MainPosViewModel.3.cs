@@ -901,11 +901,9 @@ public partial class MainPosViewModel : INotifyPropertyChanged
             try
             {
                 using var document = JsonDocument.Parse(http.ResponseBody);
-                if (document.RootElement.TryGetProperty("message", out var message))
+                // A root that is not an object, or a value that is not a string, is skipped.
+                if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("message", out var message) && message.ValueKind == JsonValueKind.String)
                 {
-                    // GetString throws InvalidOperationException if "message" is not a JSON
-                    // string. The catch block only handles JsonException, so that case is not
-                    // caught here.
                     var value = message.GetString();
                     if (!string.IsNullOrWhiteSpace(value))
                     {
@@ -913,7 +911,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
                     }
                 }
 
-                if (document.RootElement.TryGetProperty("error", out var error))
+                if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
                 {
                     var value = error.GetString();
                     if (!string.IsNullOrWhiteSpace(value))
@@ -1008,8 +1006,8 @@ public partial class MainPosViewModel : INotifyPropertyChanged
                 _deviceOptions?.Code ?? string.Empty,
                 _deviceOptions?.WorkstationName ?? string.Empty,
                 "", 0, 0, ""));
-            // If the server returns no close time, the local UTC time is recorded instead.
-            session.CashierShiftClosedAt = response.CashierShiftClosedAt ?? DateTime.UtcNow;
+            // If the server confirms the close without a close time, the local UTC time is recorded instead.
+            session.CashierShiftClosedAt = response.Closed ? response.CashierShiftClosedAt ?? DateTime.UtcNow : session.CashierShiftClosedAt;
             // The shift state changes to "closed" only when the server confirms the close.
             // Otherwise the previous state is kept, and a later call will try again.
             session.CashierShiftState = response.Closed ? "closed" : session.CashierShiftState;

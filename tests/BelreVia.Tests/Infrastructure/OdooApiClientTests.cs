@@ -33,6 +33,20 @@ public class OdooApiClientTests
         Assert.Equal(("tok", "BR01", 4), (response.AccessToken, response.BranchCode, response.SessionId));
     }
 
+    [Theory]
+    [InlineData("""{"message":{"code":7},"error":"bad password"}""", "bad password")]
+    [InlineData("""["bad password"]""", "Odoo login failed status=401")]
+    public async Task A_failed_login_keeps_its_status_whatever_shape_the_error_body_has(string body, string expectedMessage)
+    {
+        var handler = new StubHttpHandler(body, System.Net.HttpStatusCode.Unauthorized);
+        var client = new OdooAuthApiClient(handler.CreateClient(), StubHttpHandler.Api, StubHttpHandler.Device);
+
+        var ex = await Assert.ThrowsAsync<OdooHttpException>(() => client.LoginAsync(new LoginRequest("", "ali", "pw", "", "")));
+
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, ex.StatusCode);
+        Assert.StartsWith(expectedMessage, ex.Message);
+    }
+
     [Fact]
     public async Task Bootstrap_reads_the_catalog_and_its_tables_through_the_table_converter()
     {

@@ -9,9 +9,12 @@ public class PosPrintingServiceTests
     private sealed class RecordingPrinter : IPrinterAdapter
     {
         public List<PrintJob> Jobs { get; } = new();
+        public bool Offline { get; set; }
         public IReadOnlyList<string> GetAvailablePrinters() => new[] { "Receipt" };
         public Task<PrintResult> PrintAsync(PrintJob job, CancellationToken cancellationToken = default)
         {
+            if (Offline)
+                return Task.FromResult(PrintResult.Failure("offline"));
             Jobs.Add(job);
             return Task.FromResult(PrintResult.Success("printed"));
         }
@@ -90,6 +93,7 @@ public class PosPrintingServiceTests
               <items source="order.lines"><row><col value="${line.qty} x ${line.product_name}"/><col value="${line.total}"/></row></items>
               <row if="${order.discount}"><col value="Discount"/><col value="${order.discount}"/></row>
               <row><col value="TOTAL"/><col value="${order.total}"/></row>
+              <table><items source="order.lines"><row if="${line.category}"><col value="From ${line.category}"/><col value="${line.product_name}"/></row></items></table>
               <items source="order.payments"><row><col value="${payment.name}"/><col value="${payment.amount}"/></row></items>
             </receipt>
             """;
@@ -108,6 +112,10 @@ public class PosPrintingServiceTests
         Assert.Contains(Pair("TOTAL", M(105)), lines);
         Assert.Contains(Pair("Cash", M(60)), lines);
         Assert.Contains(Pair("Card", M(45)), lines);
+        var tableToken = Assert.Single(lines, line => line.StartsWith("[[POSX_TABLE|"));
+        var table = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(tableToken["[[POSX_TABLE|".Length..^2]));
+        Assert.Contains("From Burgers", table);
+        Assert.DoesNotContain("Cola", table);
         Assert.DoesNotContain(lines, line => line.Contains("OLD") || line.Contains("SALE RECEIPT"));
     }
 
@@ -148,8 +156,11 @@ public class PosPrintingServiceTests
         var order = new PosPrintOrder
         {
             OrderId = "o-2", OrderNumber = "K-7", CreatedAt = DateTime.Now,
-            Lines = new[] { Line("l1", "Burger", 2), Line("l2", "Fries", 1), Line("l3", "Lemonade", 1, "Drinks"), Line("l4", "Soup", 1, "Soups") },
+            Lines = new[] { Line("l1", "Burger", 2), Line("l2", "Fries", 1), Line("l3", "Lemonade", 1, "Drinks"), Line("l4", "Soup", 1, "Soups"), Line("l5", "Burger", 2) },
         };
+        printer.Offline = true;
+        Assert.All(await service.PrintRoutedTicketsAsync(order), result => Assert.False(result.Succeeded || result.Skipped));
+        printer.Offline = false;
 
         var results = await service.PrintRoutedTicketsAsync(order);
 
@@ -158,7 +169,7 @@ public class PosPrintingServiceTests
         var bar = Assert.Single(printer.Jobs, job => job.PrinterName == "BarPrinter").Content;
         Assert.Equal(2, printer.Jobs.Count);
         Assert.Equal("GRILL", grill.Split(Environment.NewLine)[0].Trim());
-        Assert.Contains("2 x Burger", grill);
+        Assert.Equal(2, grill.Split("2 x Burger").Length - 1);
         Assert.DoesNotContain("Fries", grill);
         Assert.Contains("1 x Fries", bar);
         Assert.Contains("1 x Lemonade", bar);
@@ -175,6 +186,10 @@ public class PosPrintingServiceTests
         var previous = new PosPrintOrder { OrderId = "o-3", OrderNumber = "K-8", Lines = new[] { Line("l1", "Burger", 2), Line("l2", "Wings", 3), Line("l3", "Cheeseburger", 1) } };
         var current = new PosPrintOrder { OrderId = "o-3", OrderNumber = "K-8", Lines = new[] { Line("l1", "Burger", 3), Line("l2", "Wings", 1), Line("l4", "Veggie Burger", 1) } };
 
+        printer.Offline = true;
+        Assert.False(Assert.Single(await service.PrintPreparationDeltaTicketsAsync(previous, current)).Succeeded);
+        printer.Offline = false;
+
         await service.PrintPreparationDeltaTicketsAsync(previous, current);
 
         var lines = Assert.Single(printer.Jobs, job => job.PrinterName == "GrillPrinter").Content.Split(Environment.NewLine);
@@ -184,6 +199,13 @@ public class PosPrintingServiceTests
         Assert.Equal(Pair("Qty", "-2 (3->1)"), lines[lines.ToList().IndexOf("QTY CHANGE Wings") + 1]);
         Assert.Equal(Pair("Qty", "1"), lines[lines.ToList().IndexOf("NEW Veggie Burger") + 1]);
         Assert.Equal(Pair("Qty", "-1 (1->0)"), lines[lines.ToList().IndexOf("VOID/CANCEL Cheeseburger") + 1]);
+
+        // Each further order-note edit is a change of its own and prints.
+        var noted = new PosPrintOrder { OrderId = "o-3", OrderNumber = "K-8", OrderNote = "No onions", Lines = current.Lines };
+        var renoted = new PosPrintOrder { OrderId = "o-3", OrderNumber = "K-8", OrderNote = "Extra spicy", Lines = current.Lines };
+        Assert.True(Assert.Single(await service.PrintPreparationDeltaTicketsAsync(current, noted)).Succeeded);
+        Assert.True(Assert.Single(await service.PrintPreparationDeltaTicketsAsync(noted, renoted)).Succeeded);
+        Assert.Contains("Extra spicy", printer.Jobs[^1].Content);
     }
 
     [Fact]

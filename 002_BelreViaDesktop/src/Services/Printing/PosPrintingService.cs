@@ -35,25 +35,28 @@ public class PosPrintingService : IPosPrintingService
         Settings = _settingsStore.Load();
     }
 
-    public Task<PrintResult> PrintReceiptAsync(PosPrintOrder order, bool manual, CancellationToken cancellationToken = default)
+    public async Task<PrintResult> PrintReceiptAsync(PosPrintOrder order, bool manual, CancellationToken cancellationToken = default)
     {
         if (order == null)
-            return Task.FromResult(PrintResult.Failure("Receipt data is missing."));
+            return PrintResult.Failure("Receipt data is missing.");
 
         if (!Settings.Enabled)
-            return Task.FromResult(PrintResult.SkippedResult("Printing is disabled."));
+            return PrintResult.SkippedResult("Printing is disabled.");
 
         if (!manual && !Settings.AutoPrintAfterSale)
-            return Task.FromResult(PrintResult.SkippedResult("Auto-print after sale is disabled."));
+            return PrintResult.SkippedResult("Auto-print after sale is disabled.");
 
         // Dedupe covers automatic prints only. A manual reprint always prints, and a manual print
-        // does not block a later auto print. The key set lives for this service instance and never
-        // shrinks.
+        // does not block a later auto print. A key is kept for this service instance once its
+        // receipt printed; a failed print releases it.
         var key = order.OrderId + ":receipt";
         if (!manual && !_autoPrintedReceiptKeys.Add(key))
-            return Task.FromResult(PrintResult.SkippedResult("Receipt already printed for this sale."));
+            return PrintResult.SkippedResult("Receipt already printed for this sale.");
 
-        return RenderAndPrintAsync(() => _renderer.RenderReceipt(ApplySettings(order), Settings), "POS receipt " + order.OrderNumber, cancellationToken);
+        var result = await RenderAndPrintAsync(() => _renderer.RenderReceipt(ApplySettings(order), Settings), "POS receipt " + order.OrderNumber, cancellationToken);
+        if (!manual && !result.Succeeded)
+            _autoPrintedReceiptKeys.Remove(key);
+        return result;
     }
 
     public Task<PrintResult> PrintKitchenTicketAsync(PosPrintOrder order, CancellationToken cancellationToken = default)
@@ -104,8 +107,9 @@ public class PosPrintingService : IPosPrintingService
         var results = new List<PrintResult>();
         foreach (var ticket in tickets)
         {
-            // One routed ticket per order and destination. Lines added later to the same order are
-            // not printed here, and changes must go through the delta path.
+            // One printed routed ticket per order and destination; a failed print may be sent again.
+            // Lines added later to the same order are not printed here, and changes must go
+            // through the delta path.
             var idempotencyKey = ticket.Order.OrderId + ":route:" + ticket.DestinationName;
             if (!_routedTicketKeys.Add(idempotencyKey))
             {
@@ -118,6 +122,8 @@ public class PosPrintingService : IPosPrintingService
                 "POS routed ticket " + ticket.Order.OrderNumber + " " + ticket.DestinationName,
                 ticket.PrinterName,
                 cancellationToken);
+            if (!result.Succeeded)
+                _routedTicketKeys.Remove(idempotencyKey);
 
             results.Add(result);
         }
@@ -189,6 +195,8 @@ public class PosPrintingService : IPosPrintingService
                 "POS preparation delta " + ticket.Order.OrderNumber + " " + ticket.DestinationName,
                 ticket.PrinterName,
                 cancellationToken);
+            if (!result.Succeeded)
+                _routedDeltaTicketKeys.Remove(idempotencyKey);
 
             results.Add(result);
         }
@@ -245,6 +253,8 @@ public class PosPrintingService : IPosPrintingService
                 "POS preparation void " + ticket.Order.OrderNumber + " " + ticket.DestinationName,
                 ticket.PrinterName,
                 cancellationToken);
+            if (!result.Succeeded)
+                _voidTicketKeys.Remove(idempotencyKey);
 
             results.Add(result);
         }
@@ -306,6 +316,8 @@ public class PosPrintingService : IPosPrintingService
                 "POS table change " + order.OrderNumber + " " + ticket.DestinationName,
                 ticket.PrinterName,
                 cancellationToken);
+            if (!result.Succeeded)
+                _tableChangeTicketKeys.Remove(key);
 
             results.Add(result);
         }
@@ -347,8 +359,8 @@ public class PosPrintingService : IPosPrintingService
 
                 // The cast holds because every bucket is created with a List above.
                 var lines = (List<PosPrintLine>)ticket.Lines;
-                // Skips a line identical in all printed details and quantity. Two such separate
-                // lines print once on this ticket.
+                // Skips a line already on this ticket, when two printer configs share one bucket.
+                // Separate lines with equal details keep their own line ids and both print.
                 if (!lines.Any(existing => SameLine(existing, line)))
                     lines.Add(line);
             }
@@ -661,7 +673,8 @@ public class PosPrintingService : IPosPrintingService
         => string.IsNullOrWhiteSpace(printer.Id) ? printer.WindowsPrinterName : printer.Id + "|" + printer.WindowsPrinterName;
 
     private static bool SameLine(PosPrintLine left, PosPrintLine right)
-        => string.Equals(left.ProductId, right.ProductId, StringComparison.OrdinalIgnoreCase)
+        => string.Equals(left.LineId, right.LineId, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(left.ProductId, right.ProductId, StringComparison.OrdinalIgnoreCase)
             && string.Equals(left.ProductName, right.ProductName, StringComparison.OrdinalIgnoreCase)
             && string.Equals(left.ModifierSummary, right.ModifierSummary, StringComparison.OrdinalIgnoreCase)
             && string.Equals(left.ComboDetailsText, right.ComboDetailsText, StringComparison.OrdinalIgnoreCase)
@@ -746,12 +759,13 @@ public class PosPrintingService : IPosPrintingService
         };
 
     /// <summary>
-    /// The key covers the quantity transition and every preparation detail of each line. An
+    /// The key covers the quantity transition, every preparation detail of each line and the
+    /// order-note change. An
     /// identical edit replayed for the same order and printer prints once, while any further change
     /// yields a new key and prints.
     /// </summary>
     private static string BuildDeltaIdempotencyKey(PreparationDeltaPrintTicket ticket)
-        => $"{ticket.Order.OrderId}:delta:{ticket.PrinterName}:{string.Join("|", ticket.Lines.Select(line => $"{LineKey(line.Line)}:{line.DeltaType}:{line.PreviousQuantity:0.####}>{line.NewQuantity:0.####}:{line.Line.ModifierSummary}:{line.Line.ComboDetailsText}:{line.Line.ComboDetailsKitchenText}:{line.Line.LineNote}"))}";
+        => $"{ticket.Order.OrderId}:delta:{ticket.PrinterName}:{string.Join("|", ticket.Lines.Select(line => $"{LineKey(line.Line)}:{line.DeltaType}:{line.PreviousQuantity:0.####}>{line.NewQuantity:0.####}:{line.Line.ModifierSummary}:{line.Line.ComboDetailsText}:{line.Line.ComboDetailsKitchenText}:{line.Line.LineNote}:{line.PreviousOrderNote}>{ticket.Order.OrderNote}"))}";
 
     public Task<PrintResult> PrintTestAsync(CancellationToken cancellationToken = default)
     {

@@ -360,7 +360,10 @@ public static class SafePrintXmlTemplateRenderer
                     {
                         if (IsTag(itemChild, "row"))
                         {
-                            AddTableRow(table, itemChild, itemContext);
+                            if (ShouldRender(itemChild, itemContext))
+                            {
+                                AddTableRow(table, itemChild, itemContext);
+                            }
                         }
                         else
                         {
@@ -1106,12 +1109,12 @@ public static class SafePrintXmlTemplateRenderer
         /// <summary>
         /// Each source row gets a copy of the order-level values with its own keys written over
         /// them, so ${line.*} and ${payment.*} resolve inside items while ${order.*} still works.
-        /// The source name is matched exactly here. Routed and ticket lines share one list, and an
-        /// unknown source yields no rows.
+        /// The source name is matched ignoring case, as the allowlist is. Routed and ticket lines
+        /// share one list, and an unknown source yields no rows.
         /// </summary>
         public IEnumerable<PrintXmlContext> ForSource(string? source)
         {
-            var rows = source switch
+            var rows = source?.ToLowerInvariant() switch
             {
                 "order.payments" => _payments,
                 "delta.lines" => _deltaLines,

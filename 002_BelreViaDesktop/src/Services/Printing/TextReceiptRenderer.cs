@@ -54,7 +54,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             if (!string.IsNullOrWhiteSpace(line.ComboDetailsText))
                 AppendWrapped(builder, NormalizeOptional(line.ComboDetailsText), width);
 
-            if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), line.ComboDetailsText.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), line.ComboDetailsText?.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, NormalizeOptional(line.ModifierSummary), width);
 
             if (!string.IsNullOrWhiteSpace(line.LineNote))
@@ -168,7 +168,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             if (!string.IsNullOrWhiteSpace(comboText))
                 AppendWrapped(builder, NormalizeOptional(comboText), width);
             // Suppresses the modifier line when it repeats the combo text.
-            if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), comboText.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(line.ModifierSummary) && !string.Equals(line.ModifierSummary.Trim(), comboText?.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, NormalizeOptional(line.ModifierSummary), width);
             if (!string.IsNullOrWhiteSpace(line.LineNote))
                 AppendWrapped(builder, "Note: " + NormalizeOptional(line.LineNote), width);
@@ -224,7 +224,7 @@ public class TextReceiptRenderer : IReceiptRenderer, IPrintTemplateRenderer
             if (!string.IsNullOrWhiteSpace(comboText))
                 AppendWrapped(builder, "Now: " + NormalizeOptional(comboText), width);
             // Same duplicate-suppression rule as the preparation ticket.
-            if (!string.IsNullOrWhiteSpace(delta.Line.ModifierSummary) && !string.Equals(delta.Line.ModifierSummary.Trim(), comboText.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(delta.Line.ModifierSummary) && !string.Equals(delta.Line.ModifierSummary.Trim(), comboText?.Trim(), StringComparison.OrdinalIgnoreCase))
                 AppendWrapped(builder, "Now: " + NormalizeOptional(delta.Line.ModifierSummary), width);
             if (!string.IsNullOrWhiteSpace(delta.PreviousModifierSummary))
                 AppendWrapped(builder, "Was: " + NormalizeOptional(delta.PreviousModifierSummary), width);
