@@ -72,7 +72,9 @@ public class ImageUrlToSourceConverter : IValueConverter
             // RelativeOrAbsolute lets relative paths through as well as full links.
             bitmap.UriSource = new Uri(imageUrl, UriKind.RelativeOrAbsolute);
             bitmap.EndInit();
-            bitmap.Freeze();
+            // A web link is still downloading here and cannot be frozen yet; it is shown once loaded.
+            if (bitmap.CanFreeze)
+                bitmap.Freeze();
             return bitmap;
         }
         catch (Exception exception)

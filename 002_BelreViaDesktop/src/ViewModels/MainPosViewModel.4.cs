@@ -100,7 +100,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
             {
                 // Products whose category id has no match get the same UNCATEGORIZED name, so
                 // SelectCategory finds them through that tile.
-                var categoryName = categoryByExternalId.TryGetValue(product.CategoryExternalId, out var resolvedCategoryName)
+                var categoryName = categoryByExternalId.TryGetValue(product.CategoryExternalId ?? string.Empty, out var resolvedCategoryName)
                     ? resolvedCategoryName
                     : "UNCATEGORIZED";
 

@@ -483,6 +483,18 @@ public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
             return HandleAuthorizationUnavailable("Live stock confirmation could not reach Odoo: " + CleanAuthorizationMessage(ex));
         }
 
+        // Odoo answered, so the policy behind the offline fallback is refreshed and its five-minute
+        // window starts again.
+        try
+        {
+            _cachedPolicy = await _stockAuthorizationApiClient.GetPolicyAsync(session.AccessToken);
+            _cachedPolicyAtUtc = DateTime.UtcNow;
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"BelreVia: live-stock policy refresh failed: {ex}");
+        }
+
         // The approval covers only the order as it stood when the request was sent. The
         // fingerprint is rebuilt after the await, so edits made while waiting (lines, table, order
         // type, source, provider or draft) void the approval instead of sending an order that was

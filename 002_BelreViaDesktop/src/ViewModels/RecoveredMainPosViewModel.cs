@@ -451,6 +451,12 @@ public sealed class RecoveredMainPosViewModel : MainPosViewModel
                 }
             }
         }
+        catch (Exception ex)
+        {
+            LocalDraftStatus = "Cashier change failed: " + ex.Message;
+            Debug.WriteLine($"BelreVia: cashier change failed: {ex}");
+            return false;
+        }
         finally
         {
             _cashierActionRunning = false;
@@ -805,6 +811,18 @@ public sealed class RecoveredMainPosViewModel : MainPosViewModel
             return HandleAuthorizationUnavailable("Live stock confirmation could not reach Odoo: " + CleanAuthorizationMessage(ex));
         }
 
+        // Odoo answered, so the policy behind the offline fallback is refreshed and its five-minute
+        // window starts again.
+        try
+        {
+            _cachedPolicy = await _stockAuthorizationApiClient.GetPolicyAsync(session.AccessToken);
+            _cachedPolicyAtUtc = DateTime.UtcNow;
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine($"BelreVia: live-stock policy refresh failed: {ex}");
+        }
+
         // The await above hands control back to the UI thread, so lines, table or order type can
         // change during the round trip. The fingerprint is rebuilt with a freshly resolved draft
         // id, so switching drafts also counts as a change. An approval for the old contents is
@@ -863,8 +881,8 @@ public sealed class RecoveredMainPosViewModel : MainPosViewModel
     private bool CanProceedOfflineFromCachedStock()
     {
         if (_cachedPolicy is null || !_cachedPolicy.Enabled) return false;
-        // In this class the policy is fetched only at startup, so this fallback can only succeed
-        // within five minutes of that load.
+        // The policy is fetched at startup and after each live stock answer, so this fallback can
+        // only succeed within five minutes of the last load.
         if (DateTime.UtcNow - _cachedPolicyAtUtc > PolicyCacheLifetime) return false;
 
         var trackedItems = OrderLines

@@ -57,11 +57,12 @@ public partial class CallCenterWindow : Window
     }
     private async Task RefreshCustomerHistoryAsync()
     {
-        // The loading flag drops overlapping refreshes instead of queueing them, so a customer
-        // change that arrives mid-load is not fetched until the next text change.
+        // The loading flag drops overlapping refreshes instead of queueing them; a customer change
+        // that arrives mid-load is fetched once the current load ends.
         if (_serviceContextLoading || _selectedCustomer is null || _callCenterClient is null || string.IsNullOrWhiteSpace(_accessToken))
             return;
 
+        var requestedCustomer = _selectedCustomer;
         _serviceContextLoading = true;
         try
         {
@@ -86,6 +87,8 @@ public partial class CallCenterWindow : Window
         {
             // Cleared in finally so a failed fetch does not block every later refresh.
             _serviceContextLoading = false;
+            if (!ReferenceEquals(requestedCustomer, _selectedCustomer))
+                _ = RefreshCustomerHistoryAsync();
         }
     }
     protected override void OnContentRendered(EventArgs e)

@@ -196,11 +196,10 @@ public partial class CallCenterWindow : Window
             .Where(group => string.Equals(group.ParentProductExternalId, product.ExternalId, StringComparison.OrdinalIgnoreCase))
             .OrderBy(group => group.Sequence)
             .ToList();
-        List<CallCenterComboCartSelection> selections = groups.Select(group =>
+        // CallCenterCanAddActiveCombo above only checks required groups, so an optional group
+        // left without a choice is skipped.
+        List<CallCenterComboCartSelection> selections = groups.Where(group => _activeCallCenterComboSelections.ContainsKey(group.ExternalId)).Select(group =>
         {
-            // The indexer throws if a group has no choice. CallCenterCanAddActiveCombo above only
-            // checks required groups, so every group of this product needs a selection by this
-            // point.
             ComboOption option = _activeCallCenterComboSelections[group.ExternalId];
             return new CallCenterComboCartSelection(group.ExternalId, group.Name, option.Id, option.ProductExternalId, option.ProductName, option.ExtraPrice);
         }).ToList();

@@ -450,6 +450,10 @@ public partial class CallCenterWindow : Window
             StatusText.Text = "Delivery requires a customer address. Select or create an address first.";
             return;
         }
+        // The button stays disabled until this transfer returns, so a second click cannot send the
+        // same order again.
+        var transferButton = sender as UIElement;
+        if (transferButton is not null) transferButton.IsEnabled = false;
         try
         {
             StatusText.Text = "Transferring order to branch...";
@@ -484,6 +488,10 @@ public partial class CallCenterWindow : Window
         {
             StatusText.Text = exception.Message;
             MessageBox.Show(this, exception.Message, "Call Center Transfer", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally
+        {
+            if (transferButton is not null) transferButton.IsEnabled = true;
         }
     }
 

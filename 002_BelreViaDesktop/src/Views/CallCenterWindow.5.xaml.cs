@@ -45,13 +45,14 @@ public partial class CallCenterWindow : Window
 
             ComplaintCreateDialog dialog;
             // A call-centre order is fetched again by Id so that the dialog gets the full order.
-            // The branch picked in BranchComboBox becomes the target branch, or an empty string
-            // when nothing is picked, while the branch name comes from the fetched order.
+            // The target branch is the listed branch with the order's branch code, or an empty
+            // string when none is listed, and the branch name comes from the fetched order.
             if (selected.CallCenterOrder is not null)
             {
                 StatusText.Text = $"Loading {selected.CallCenterOrder.Name} details...";
                 var callCenterOrder = await _callCenterClient.GetOrderAsync(selected.CallCenterOrder.Id, _accessToken);
-                var targetBranch = (BranchComboBox.SelectedItem as CallCenterBranchDto)?.Id ?? string.Empty;
+                var targetBranch = (BranchComboBox.ItemsSource as IEnumerable<CallCenterBranchDto>)?
+                    .FirstOrDefault(branch => string.Equals(branch.Code, callCenterOrder.TargetBranchCode, StringComparison.OrdinalIgnoreCase))?.Id ?? string.Empty;
                 dialog = new ComplaintCreateDialog(options, _selectedCustomer, targetBranch, callCenterOrder.TargetBranchName, currentOperator, callCenterOrder, null);
             }
             else if (selected.PosOrder is not null)

@@ -24,7 +24,7 @@ public partial class CashMovementDialog : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
-        if (!decimal.TryParse(AmountTextBox.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var amount)
+        if (!decimal.TryParse(AmountTextBox.Text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var amount)
             || amount <= 0m)
         {
             ValidationTextBlock.Text = "Enter a positive amount.";

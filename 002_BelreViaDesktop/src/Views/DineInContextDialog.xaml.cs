@@ -162,7 +162,7 @@ public partial class DineInContextDialog : Window
                 _allTables.Add(current);
             }
             // Floors are deduplicated ignoring case and sorted. Tables with a blank floor name add
-            // no floor entry.
+            // no floor entry and are listed under every floor.
             var floors = _allTables.Select(x => EffectiveFloorName(x)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList();
             FloorComboBox.ItemsSource = floors;
             // Setting SelectedItem raises FloorComboBox_SelectionChanged, which builds the table
@@ -283,7 +283,7 @@ public partial class DineInContextDialog : Window
         _isRefreshingTables = true;
         var floorName = FloorComboBox.SelectedItem as string;
         var choices = _allTables
-            .Where(x => string.IsNullOrWhiteSpace(floorName) || EffectiveFloorName(x).Equals(floorName, StringComparison.OrdinalIgnoreCase))
+            .Where(x => string.IsNullOrWhiteSpace(floorName) || string.IsNullOrWhiteSpace(EffectiveFloorName(x)) || EffectiveFloorName(x).Equals(floorName, StringComparison.OrdinalIgnoreCase))
             .Where(x => _tableFilter switch { "Available" => x.IsAvailable || x.IsCurrentOrderTable, "Reserved" => !x.IsAvailable || x.IsCurrentOrderTable, _ => true })
             .OrderBy(x => EffectiveTableName(x)).ToList();
         // Decoration is rerun for every table, not just the shown choices, so the flags stay

@@ -31,11 +31,11 @@ public partial class OpeningControlDialog : Window
 
     private void Open_Click(object sender, RoutedEventArgs e)
     {
-        // Current culture is tried first, then invariant, so "12.50" is accepted on a machine
-        // whose decimal separator is a comma.
+        // Current culture is tried first, without group separators, then invariant, so "12.50" is
+        // read as 12.50 on a machine whose decimal separator is a comma.
         if (!decimal.TryParse(
                 AmountTextBox.Text.Trim(),
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.CurrentCulture,
                 out var amount)
             && !decimal.TryParse(

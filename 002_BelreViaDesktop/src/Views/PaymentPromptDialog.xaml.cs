@@ -214,9 +214,8 @@ public partial class PaymentPromptDialog : Window
 
     private void ClearAmount_Click(object sender, RoutedEventArgs e)
     {
-        // This literal uses "." whatever the culture. The keypad and parsing both use the current
-        // culture's separator instead.
-        AmountTextBox.Text = "0.00";
+        // Zero is written with the current culture's separator, which the keypad and parsing use.
+        AmountTextBox.Text = 0m.ToString("0.00", CultureInfo.CurrentCulture);
         AmountTextBox.SelectAll();
         AmountTextBox.Focus();
     }
@@ -267,6 +266,12 @@ public partial class PaymentPromptDialog : Window
 
         if (AmountPaid >= _orderTotal)
         {
+            // The amount just added is cleared from the box, so COMPLETE PAYMENT does not add it again.
+            if (added)
+            {
+                ResetNextAmount();
+            }
+
             SaveAsPartial = false;
             StatusTextBlock.Text = "Payment is fully covered. Tap COMPLETE PAYMENT to finish.";
             return;

@@ -46,7 +46,7 @@ public sealed class WindowsSpoolerVerifyingPrinterAdapter : IPrinterAdapter
         try
         {
             using var server = new LocalPrintServer();
-            var queue = ResolveQueue(server, job.PrinterName);
+            using var queue = ResolveQueue(server, job.PrinterName);
             if (queue is null)
             {
                 var printerLabel = string.IsNullOrWhiteSpace(job.PrinterName) ? "default printer" : $"printer '{job.PrinterName}'";
@@ -90,8 +90,10 @@ public sealed class WindowsSpoolerVerifyingPrinterAdapter : IPrinterAdapter
                     return PrintResult.Failure($"Printer spooler status could not be read: {ex.Message}");
                 }
 
-                // A missing job is accepted only on the first lookup. Once a job has been seen,
-                // later lookups return from inside the loop before a disappearance can be checked.
+                // A missing job is accepted only while it has never been seen. A job seen earlier
+                // that leaves the queue without being reported completed or printed has failed.
+                if (submittedJob is null && lastObservedJob is not null)
+                    return PrintResult.Failure($"Printer job '{lastObservedJob.JobName}' left the Windows spooler without completing.");
                 if (submittedJob is null)
                 {
                     // Some lightweight spooler setups complete and remove small POS jobs before this
