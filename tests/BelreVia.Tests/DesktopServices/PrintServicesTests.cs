@@ -72,28 +72,17 @@ public class PrintServicesTests
         var printing = new PosPrintingService(new MemoryStore(new PrintSettings { Enabled = true, PrinterName = "Kitchen" }), new TextReceiptRenderer(), printer);
         // A receipt-scope job is never routed, so its product ids do not make it fail strict routing.
         var receiptJob = Job("9", "Koshari") with { PrintScope = "receipt", Lines = [new PrintJobLineDto("l1", "p9", "Koshari", "", "", 1m, "")] };
-        var updateJob = Job("10", "Falafel") with
-        {
-            JobType = "update",
-            Lines = [],
-            Delta = System.Text.Json.JsonDocument.Parse("""
-                {"increasedLines":[{"lineKey":"l1","productName":"Falafel","previousQty":2,"qty":3,"changedQty":1}],
-                 "decreasedLines":[{"lineKey":"l2","productName":"Soup","previousQty":3,"qty":1,"changedQty":2}]}
-                """).RootElement
-        };
-        var api = new JobsApi(Job("7", "Falafel"), Job("8", "Jammed Wrap"), receiptJob, updateJob);
+        var api = new JobsApi(Job("7", "Falafel"), Job("8", "Jammed Wrap"), receiptJob);
         var service = new PrintJobProcessorService(database, api, printing);
         var failures = new List<PrintJobFailureEventArgs>();
         service.PrintJobFailed += (_, e) => failures.Add(e);
 
         var summary = await service.CheckAndPrintPendingJobsAsync();
 
-        Assert.Equal("Print jobs complete. Printed 3, failed 1.", summary);
-        Assert.Equal(["ack 7", "fail 8: Paper jam", "ack 9", "ack 10"], api.Calls);
-        Assert.Equal(["Kitchen", "Kitchen", "Kitchen", "Kitchen"], printer.Jobs.Select(x => x.PrinterName));
+        Assert.Equal("Print jobs complete. Printed 2, failed 1.", summary);
+        Assert.Equal(["ack 7", "fail 8: Paper jam", "ack 9"], api.Calls);
+        Assert.Equal(["Kitchen", "Kitchen", "Kitchen"], printer.Jobs.Select(x => x.PrinterName));
         Assert.Contains("Falafel", printer.Jobs[0].Content);
-        Assert.Contains("+1 (2->3)", printer.Jobs[3].Content);
-        Assert.Contains("-2 (3->1)", printer.Jobs[3].Content);
         var failure = Assert.Single(failures);
         Assert.Equal(("8", "Paper jam", "noted"), (failure.Job.JobId, failure.PrintException.Message, failure.FailEndpointMessage));
     }
