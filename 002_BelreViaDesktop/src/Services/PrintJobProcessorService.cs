@@ -149,9 +149,9 @@ public class PrintJobProcessorService
             : Array.Empty<RoutedPrintTicket>();
 
         // Strict routing applies only to kitchen or preparation jobs whose lines carry route
-        // metadata and that do not allow fallback. If no line matched any route, the job fails. If some lines matched, only the
-        // routed tickets print, and the unmatched items are reported as a warning rather than
-        // silently sent to the default printer.
+        // metadata and that do not allow fallback. If no line matched any route, the job fails.
+        // If some lines matched, only the routed tickets print, and the unmatched items are
+        // reported as a warning rather than silently sent to the default printer.
         if (isKitchenOrPreparationJob && HasRouteMetadata(order.Lines) && !job.AllowRoutingFallback)
         {
             IReadOnlyList<PosPrintLine> unmatchedLines = FindUnmatchedLines(order.Lines, routedTickets);
