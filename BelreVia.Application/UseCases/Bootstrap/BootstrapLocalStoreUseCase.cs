@@ -94,7 +94,7 @@ public class BootstrapLocalStoreUseCase
             Products = bootstrap.Products,
             ComboGroups = bootstrap.ComboGroups ?? Array.Empty<ComboGroup>(),
             PaymentMethods = bootstrap.PaymentMethods ?? Array.Empty<PaymentMethod>(),
-            Tables = bootstrap.Tables ?? Array.Empty<BelreVia.Core.Entities.PosTable>()
+            Tables = bootstrap.Tables ?? Array.Empty<PosTable>()
         }, cancellationToken);
 
         var sessionState = bootstrap.SessionState ?? string.Empty;
