@@ -1,7 +1,5 @@
 namespace BelreVia.Infrastructure.Services;
 
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using BelreVia.Application.Contracts.Api;
 using BelreVia.Application.Contracts.Services;
 using BelreVia.Core.Entities;
@@ -208,21 +206,4 @@ public class FakeTableAvailabilityApiClient : ITableAvailabilityApiClient
 
         return Task.FromResult(new TableAvailabilityResponse(DateTime.Today.ToString("yyyy-MM-dd"), tables));
     }
-}
-
-internal sealed class FalseOrEmptyStringJsonConverter : JsonConverter<string>
-{
-    public override bool HandleNull => true;
-
-    public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => reader.TokenType switch
-        {
-            JsonTokenType.String => reader.GetString() ?? string.Empty,
-            JsonTokenType.Null => string.Empty,
-            JsonTokenType.False => string.Empty,
-            _ => throw new JsonException($"Expected a JSON string, null, or false but received {reader.TokenType}.")
-        };
-
-    public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
-        => writer.WriteStringValue(value ?? string.Empty);
 }

@@ -14,13 +14,13 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
     {
         // One timestamp is used for all UpdatedAtUtc values and the business date, so the catalog
         // reads as updated at a single moment.
-        var today = DateTime.UtcNow;
+        var nowUtc = DateTime.UtcNow;
 
         var categories = new List<Category>
         {
-            new() { Id = "CAT-BURGERS", ExternalId = "CAT-BURGERS", Name = "Burgers", UpdatedAtUtc = today },
-            new() { Id = "CAT-SIDES", ExternalId = "CAT-SIDES", Name = "Sides", UpdatedAtUtc = today },
-            new() { Id = "CAT-DRINKS", ExternalId = "CAT-DRINKS", Name = "Drinks", UpdatedAtUtc = today }
+            new() { Id = "CAT-BURGERS", ExternalId = "CAT-BURGERS", Name = "Burgers", UpdatedAtUtc = nowUtc },
+            new() { Id = "CAT-SIDES", ExternalId = "CAT-SIDES", Name = "Sides", UpdatedAtUtc = nowUtc },
+            new() { Id = "CAT-DRINKS", ExternalId = "CAT-DRINKS", Name = "Drinks", UpdatedAtUtc = nowUtc }
         };
 
         // Each product's CategoryExternalId must match a category ExternalId above, or the product
@@ -39,7 +39,7 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
                     StockControlEnabled = true,
                     StockLocationId = 1,
                     StockLocationName = "WH/Stock",
-                UpdatedAtUtc = today
+                UpdatedAtUtc = nowUtc
             },
             new()
             {
@@ -53,7 +53,7 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
                     StockControlEnabled = true,
                     StockLocationId = 1,
                     StockLocationName = "WH/Stock",
-                UpdatedAtUtc = today
+                UpdatedAtUtc = nowUtc
             },
             new()
             {
@@ -67,7 +67,7 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
                     StockControlEnabled = true,
                     StockLocationId = 1,
                     StockLocationName = "WH/Stock",
-                UpdatedAtUtc = today
+                UpdatedAtUtc = nowUtc
             },
             new()
             {
@@ -81,7 +81,7 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
                     StockControlEnabled = true,
                     StockLocationId = 1,
                     StockLocationName = "WH/Stock",
-                UpdatedAtUtc = today
+                UpdatedAtUtc = nowUtc
             }
         };
 
@@ -103,10 +103,10 @@ public class FakeBootstrapApiClient : IBootstrapApiClient
                         categories,
                         products,
                         paymentMethods,
-                        today.ToString("yyyy-MM-dd"),
+                        nowUtc.ToString("yyyy-MM-dd"),
                         1,
                         "Fake POS Session",
-                        today, "");
+                        nowUtc, "");
 
         return Task.FromResult(response);
     }

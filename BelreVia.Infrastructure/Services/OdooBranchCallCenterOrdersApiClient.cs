@@ -108,8 +108,7 @@ public class OdooBranchCallCenterOrdersApiClient : IBranchCallCenterOrdersApiCli
         // EnsureOdooSuccessAsync runs before reading the body, so error responses are never parsed
         // as mutation results.
         await response.EnsureOdooSuccessAsync(operation, cancellationToken);
-        var result = await response.Content.ReadFromJsonAsync<BranchCallCenterMutationResponse>(JsonOptions, cancellationToken);
-        return result ?? throw new InvalidOperationException($"Empty {operation} response from POS Express backend.");
+        return await response.Content.ReadFromJsonAsync<BranchCallCenterMutationResponse>(JsonOptions, cancellationToken) ?? throw new InvalidOperationException($"Empty {operation} response from POS Express backend.");
     }
 
     private HttpRequestMessage CreateRequest(HttpMethod method, string path, string accessToken)

@@ -95,10 +95,10 @@ public class OdooCallCenterDesktopApiClient : ICallCenterDesktopApiClient
         return result;
     }
 
-    public async Task<CallCenterAddCustomerAddressResponse> AddCustomerAddressAsync(CallCenterAddCustomerAddressRequest address, string accessToken, CancellationToken cancellationToken = default)
+    public async Task<CallCenterAddCustomerAddressResponse> AddCustomerAddressAsync(CallCenterAddCustomerAddressRequest addressRequest, string accessToken, CancellationToken cancellationToken = default)
     {
         using var request = CreateRequest(HttpMethod.Post, "api/belrevia/callcenter/customers/address", accessToken);
-        request.Content = JsonContent.Create(address);
+        request.Content = JsonContent.Create(addressRequest);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await response.EnsureOdooSuccessAsync("Odoo Call Center customer address", cancellationToken);
         return await response.Content.ReadFromJsonAsync<CallCenterAddCustomerAddressResponse>(JsonOptions, cancellationToken)

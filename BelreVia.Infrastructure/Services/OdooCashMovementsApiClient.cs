@@ -50,7 +50,6 @@ public class OdooCashMovementsApiClient : ICashMovementsApiClient
 
         // Reads with the library's default web options and no custom converters, unlike the
         // call-center client.
-        var result = await response.Content.ReadFromJsonAsync<PushCashMovementResponse>(cancellationToken: cancellationToken);
-        return result ?? throw new InvalidOperationException("Empty push-cash-movement response from POS Express backend.");
+        return await response.Content.ReadFromJsonAsync<PushCashMovementResponse>(cancellationToken: cancellationToken) ?? throw new InvalidOperationException("Empty push-cash-movement response from POS Express backend.");
     }
 }

@@ -34,9 +34,8 @@ public sealed class OdooStockAuthorizationApiClient : IStockAuthorizationApiClie
         using var response = await _httpClient.SendAsync(message, cancellationToken);
         // A non-success status raises an error here, before any attempt to deserialize the body.
         await response.EnsureOdooSuccessAsync("Odoo live stock authorization policy", cancellationToken);
-        var result = await response.Content.ReadFromJsonAsync<StockAuthorizationPolicyResponse>(cancellationToken);
         // A JSON null body is reported as an error instead of being passed on as a null policy.
-        return result ?? throw new InvalidOperationException("Empty live-stock authorization policy response from POS Express backend.");
+        return await response.Content.ReadFromJsonAsync<StockAuthorizationPolicyResponse>(cancellationToken) ?? throw new InvalidOperationException("Empty live-stock authorization policy response from POS Express backend.");
     }
 
     public async Task<StockAuthorizationResponse> AuthorizeAsync(StockAuthorizationRequest request, string accessToken, CancellationToken cancellationToken = default)
@@ -51,8 +50,7 @@ public sealed class OdooStockAuthorizationApiClient : IStockAuthorizationApiClie
         message.Headers.Add("X-Odoo-Database", _apiOptions.Database);
         using var response = await _httpClient.SendAsync(message, cancellationToken);
         await response.EnsureOdooSuccessAsync("Odoo live stock authorization", cancellationToken);
-        var result = await response.Content.ReadFromJsonAsync<StockAuthorizationResponse>(cancellationToken);
         // A JSON null body is treated as a failure, so callers always get a response object.
-        return result ?? throw new InvalidOperationException("Empty live-stock authorization response from POS Express backend.");
+        return await response.Content.ReadFromJsonAsync<StockAuthorizationResponse>(cancellationToken) ?? throw new InvalidOperationException("Empty live-stock authorization response from POS Express backend.");
     }
 }

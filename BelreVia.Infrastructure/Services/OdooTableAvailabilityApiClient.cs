@@ -251,8 +251,8 @@ public class OdooTableAvailabilityApiClient : ITableAvailabilityApiClient
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
-        if (DateTimeOffset.TryParse(value, out var dto))
-            return dto.LocalDateTime;
+        if (DateTimeOffset.TryParse(value, out var parsed))
+            return parsed.LocalDateTime;
 
         return null;
     }

@@ -53,8 +53,7 @@ public class OdooWorkstationApiClient : IWorkstationApiClient
             // strings.
             var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
             options.Converters.Add(new PosTableJsonConverter());
-            var result = JsonSerializer.Deserialize<WorkstationConfigResponse>(rawBody, options);
-            return result ?? throw new InvalidOperationException("Empty workstation-config response from POS Express backend.");
+            return JsonSerializer.Deserialize<WorkstationConfigResponse>(rawBody, options) ?? throw new InvalidOperationException("Empty workstation-config response from POS Express backend.");
         }
         catch (JsonException ex)
         {

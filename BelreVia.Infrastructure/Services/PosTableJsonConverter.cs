@@ -6,7 +6,7 @@ namespace BelreVia.Infrastructure.Services;
 
 /// <summary>
 /// Reads a table entry of the bootstrap and workstation payloads with the same rules as the
-/// table-availability client: ids as numbers or strings, false for empty texts, derived flags.
+/// table-availability client: ids as numbers or strings, false read as empty text, derived flags.
 /// </summary>
 public sealed class PosTableJsonConverter : JsonConverter<PosTable>
 {
