@@ -320,6 +320,9 @@ public partial class CallCenterWindow : Window
         // default Address field is enough.
         if (mode == "delivery" && _selectedAddress is null && string.IsNullOrWhiteSpace(_selectedCustomer.Address)) { StatusText.Text = "Delivery requires a customer address. Select or create an address first."; return; }
 
+        // As in Transfer_Click, the button stays disabled until this transfer returns.
+        UIElement? transferButton = sender as UIElement;
+        if (transferButton is not null) transferButton.IsEnabled = false;
         try
         {
             StatusText.Text = "Transferring order to branch...";
@@ -357,6 +360,10 @@ public partial class CallCenterWindow : Window
         {
             StatusText.Text = exception.Message;
             MessageBox.Show(this, exception.Message, "Call Center Transfer", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally
+        {
+            if (transferButton is not null) transferButton.IsEnabled = true;
         }
     }
 
