@@ -8,7 +8,7 @@ namespace BelreVia.Desktop.Services;
 /// Immutable order snapshot used by the Branch POS notifier to recognize genuinely
 /// new/changed Branch Call Center orders.
 /// </summary>
-public record BranchCallCenterOrderDtoSnapshot(
+public record BranchCallCenterOrderSnapshot(
     string Id,
     string Name,
     string FulfillmentMode,

@@ -103,7 +103,7 @@ LIMIT $limit;
     /// only when its SourceVersion differs from the one first seen and that update key was not
     /// stored yet.
     /// </summary>
-    public PosNotificationObservationResult ObserveCallCenterOrder(BranchCallCenterOrderDtoSnapshot order)
+    public PosNotificationObservationResult ObserveCallCenterOrder(BranchCallCenterOrderSnapshot order)
     {
         using var connection = new SqliteConnection(_connectionString);
         connection.Open();

@@ -315,7 +315,7 @@ namespace BelreVia.Desktop.ViewModels
 
             var paymentMethods = ResolvePaymentMethodsForDialog();
             var dialog = new PaymentPromptDialog(Total, paymentMethods, PaymentLines, SelectedPaymentMethodCode);
-            var dialogOwner = ResolvePaymentDialogOwner(dialog);
+            var dialogOwner = ResolveDialogOwner(dialog);
             if (dialogOwner != null) dialog.Owner = dialogOwner;
 
             var accepted = dialog.ShowDialog() == true;
@@ -483,7 +483,7 @@ namespace BelreVia.Desktop.ViewModels
             System.Diagnostics.Debug.WriteLine($"BelreVia: partial approval rejected UUID={_currentDraftId} total={Total:N2} received={AmountReceived:N2}: {message}");
         }
 
-        private static Window? ResolvePaymentDialogOwner(Window dialog)
+        private static Window? ResolveDialogOwner(Window dialog)
         {
             var app = System.Windows.Application.Current;
             if (app == null) return null;
@@ -545,7 +545,7 @@ namespace BelreVia.Desktop.ViewModels
 
         private static void SetSafeOwner(Window dialog)
         {
-            var owner = ResolvePaymentDialogOwner(dialog);
+            var owner = ResolveDialogOwner(dialog);
             if (owner != null && !ReferenceEquals(owner, dialog))
             {
                 dialog.Owner = owner;

@@ -345,7 +345,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
         var anyInserted = false;
         foreach (var order in orders)
         {
-            var result = _notificationService.ObserveCallCenterOrder(new BranchCallCenterOrderDtoSnapshot(
+            var result = _notificationService.ObserveCallCenterOrder(new BranchCallCenterOrderSnapshot(
                 order.Id,
                 order.Name,
                 order.FulfillmentMode,
@@ -590,8 +590,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
             ResolvePaymentMethodsForDialog(),
             Array.Empty<LocalOrderPaymentLine>(),
             SelectedPaymentMethodCode);
-        var owner = ResolvePaymentDialogOwner(dialog);
-        dialog.Owner = owner;
+        dialog.Owner = ResolveDialogOwner(dialog);
         if (dialog.ShowDialog() != true)
         {
             return;

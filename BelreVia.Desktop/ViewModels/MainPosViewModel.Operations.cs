@@ -792,7 +792,7 @@ public partial class MainPosViewModel
     {
         RunOnUi(() =>
         {
-            _errorDialogService.ShowError(ResolvePaymentDialogOwner(null!)!, title, explanation, ex.ToString());
+            _errorDialogService.ShowError(ResolveDialogOwner(null!)!, title, explanation, ex.ToString());
         });
     }
 

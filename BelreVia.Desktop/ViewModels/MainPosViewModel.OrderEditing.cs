@@ -262,7 +262,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
         return status is "none" or "pending" or "approved" or "rejected" ? status : "none";
     }
 
-    private void MockRetrySync(object? parameter)
+    private void RetrySync(object? parameter)
     {
         if (parameter is not LocalOrderDraftListItem item)
         {
@@ -310,8 +310,7 @@ public partial class MainPosViewModel : INotifyPropertyChanged
 
         var dialog = new TextInputDialog("Order Discount Amount", DiscountAmount.ToString("0.00"));
         SetSafeOwner(dialog);
-        var result = dialog.ShowDialog();
-        if (result != true)
+        if (dialog.ShowDialog() != true)
         {
             return;
         }
@@ -493,9 +492,8 @@ public partial class MainPosViewModel : INotifyPropertyChanged
             .Distinct(StringComparer.OrdinalIgnoreCase));
         var dialog = new TextInputDialog(string.IsNullOrWhiteSpace(itemNames) ? "Void Reason" : $"Void Reason - {itemNames}", VoidReason);
         SetSafeOwner(dialog);
-        var result = dialog.ShowDialog();
         // Cancelling or entering only whitespace both block the edit.
-        if (result != true || string.IsNullOrWhiteSpace(dialog.ResultText))
+        if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.ResultText))
         {
             LocalDraftStatus = "Void reason is required";
             return false;

@@ -760,9 +760,9 @@ public partial class MainPosViewModel : INotifyPropertyChanged
 
     public ICommand ReprintDraftReceiptCommand { get; }
 
-    public ICommand MockPushSyncCommand { get; }
+    public ICommand PushSyncCommand { get; }
 
-    public ICommand MockRetrySyncCommand { get; }
+    public ICommand RetrySyncCommand { get; }
 
     public ICommand MockMarkSyncFailedCommand { get; }
 

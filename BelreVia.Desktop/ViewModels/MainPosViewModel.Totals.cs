@@ -330,8 +330,8 @@ public partial class MainPosViewModel : INotifyPropertyChanged
             // This blocks on the async call. GetResult rethrows the original exception rather than
             // an AggregateException, so the catch sees the real error.
             var reservation = _localDatabase.ReserveNextOrderNumberAsync().GetAwaiter().GetResult();
-            CurrentOrderNumber = reservation.Item1;
-            _currentSequenceNumber = reservation.Item2;
+            CurrentOrderNumber = reservation.OrderNumber;
+            _currentSequenceNumber = reservation.Sequence;
             OnPropertyChanged(nameof(CurrentOrderNumber));
             System.Diagnostics.Debug.WriteLine($"BelreVia: reserved local order number {CurrentOrderNumber} (sequence {_currentSequenceNumber}) draftId={_currentDraftId}");
         }

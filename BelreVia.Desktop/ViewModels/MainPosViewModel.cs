@@ -284,8 +284,8 @@ public partial class MainPosViewModel : INotifyPropertyChanged
         ReprintDraftReceiptCommand = new RelayCommand(
             parameter => ReprintDraftReceiptAsync(parameter),
             _ => IsReceiptReprintEnabled);
-        MockPushSyncCommand = new RelayCommand(parameter => PushSyncAsync(parameter));
-        MockRetrySyncCommand = new RelayCommand(MockRetrySync);
+        PushSyncCommand = new RelayCommand(parameter => PushSyncAsync(parameter));
+        RetrySyncCommand = new RelayCommand(RetrySync);
         MockMarkSyncFailedCommand = new RelayCommand(MockMarkSyncFailed);
         EditOrderContextCommand = new RelayCommand(_ => _ = EditOrderContextAsync());
         OpenTablesCommand = new RelayCommand(_ => _ = OpenTablesAsync());

@@ -15,7 +15,7 @@ using BelreVia.Desktop.Views;
 namespace BelreVia.Desktop.ViewModels;
 
 /// <summary>
-/// Desktop integration boundary that preserves the existing upstream MainPosViewModel
+/// Desktop integration boundary that preserves the base MainPosViewModel
 /// UI behavior while enforcing draft/order integrity.
 /// </summary>
 public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
@@ -40,7 +40,7 @@ public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
     private bool _cashierActionRunning;
 
     /// <summary>
-    /// Backward-compatible parameterless constructor used by XAML resources.
+    /// Parameterless constructor; drafts go to the SQLite draft service.
     /// </summary>
     public OrderIntegrityMainPosViewModel()
         : this(new SqliteLocalOrderDraftService())
@@ -328,7 +328,7 @@ public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
     /// </summary>
     private void ApplyStatusToBaseViewModel(UserSession session, PosSessionStatusResponse status)
     {
-        // These source fields are private in upstream. Keep them synchronized with server truth.
+        // These fields are private in the base view model. Keep them synchronized with server truth.
         SetBaseField("_hasOpenPosSession", status.HasOpenSession);
         SetBaseField("_cashierShiftState", status.CashierShiftState ?? string.Empty);
         SetBaseField(
@@ -343,7 +343,7 @@ public sealed class OrderIntegrityMainPosViewModel : MainPosViewModel
                 ? session.Username
                 : session.CashierName);
 
-        // Reuse upstream notification methods without changing upstream UI paths.
+        // Reuse the base notification method without changing its UI paths.
         typeof(MainPosViewModel)
             .GetMethod("OnSessionStateChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             ?.Invoke(this, null);

@@ -26,7 +26,7 @@ public partial class CallCenterWindow : Window
         // The address selector is inserted into the same StackPanel that holds the
         // selected-customer text. If that parent is not a StackPanel, no selector is built and the
         // code that uses it skips it when it is null.
-        if (((FrameworkElement)SelectedCustomerText).Parent is not StackPanel panel)
+        if (SelectedCustomerText.Parent is not StackPanel panel)
             return;
 
         var host = panel.Children;

@@ -72,7 +72,7 @@ public partial class MainPosWindow : Window
     public MainPosWindow()
     {
         InitializeComponent();
-        DataContext = new RecoveredMainPosViewModel();
+        DataContext = new AuthenticatedMainPosViewModel();
         Loaded += MainPosWindow_Loaded;
         Closing += MainPosWindow_Closing;
     }
@@ -87,39 +87,39 @@ public partial class MainPosWindow : Window
         viewModel.PropertyChanged += MainPosViewModel_PropertyChanged;
         await viewModel.InitializeAsync();
 
-        if (viewModel is RecoveredMainPosViewModel recoveredViewModel)
+        if (viewModel is AuthenticatedMainPosViewModel authenticatedViewModel)
         {
-            await recoveredViewModel.InitializeRecoveredAsync();
-            WireRecoveredSessionControls(recoveredViewModel);
+            await authenticatedViewModel.InitializeAuthenticatedAsync();
+            WireSessionControls(authenticatedViewModel);
         }
         WireRefundControl(viewModel);
     }
 
     private void MainPosViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (sender is not RecoveredMainPosViewModel viewModel)
+        if (sender is not AuthenticatedMainPosViewModel viewModel)
         {
             return;
         }
 
-        if (e.PropertyName is nameof(RecoveredMainPosViewModel.CanSell)
-            or nameof(RecoveredMainPosViewModel.CanStartNewSession)
-            or nameof(RecoveredMainPosViewModel.CanClosePosSession)
-            or nameof(RecoveredMainPosViewModel.CanResumeClosure))
+        if (e.PropertyName is nameof(AuthenticatedMainPosViewModel.CanSell)
+            or nameof(AuthenticatedMainPosViewModel.CanStartNewSession)
+            or nameof(AuthenticatedMainPosViewModel.CanClosePosSession)
+            or nameof(AuthenticatedMainPosViewModel.CanResumeClosure))
         {
-            UpdateRecoveredSessionControls(viewModel);
+            UpdateSessionControls(viewModel);
             UpdateRefundControl(viewModel);
         }
 
         // CanStartNewSession becoming true is taken as the sign that a close succeeded, so any
         // pending closure receipt is printed. Fire-and-forget is acceptable because the method
         // catches its own exceptions.
-        if (e.PropertyName == nameof(RecoveredMainPosViewModel.CanStartNewSession) && viewModel.CanStartNewSession)
+        if (e.PropertyName == nameof(AuthenticatedMainPosViewModel.CanStartNewSession) && viewModel.CanStartNewSession)
         {
             _ = PrintPendingClosureReceiptAsync(viewModel);
         }
 
-        if (e.PropertyName == nameof(RecoveredMainPosViewModel.CanSell) && viewModel.CanSell)
+        if (e.PropertyName == nameof(AuthenticatedMainPosViewModel.CanSell) && viewModel.CanSell)
         {
             _cashierPromptScheduled = false;
             return;
@@ -129,7 +129,7 @@ public partial class MainPosWindow : Window
         // SessionName change while selling is off, changing the cashier is allowed, and the name
         // is a real session, not blank, "unknown" or a "No open session" text. Once CanSell turns
         // true the flag is reset.
-        if (!(e.PropertyName == nameof(RecoveredMainPosViewModel.SessionName)
+        if (!(e.PropertyName == nameof(AuthenticatedMainPosViewModel.SessionName)
               && !viewModel.CanSell
               && !_cashierPromptScheduled
               && viewModel.CanChangeCashier
@@ -153,7 +153,7 @@ public partial class MainPosWindow : Window
         }));
     }
 
-    private async Task PrintPendingClosureReceiptAsync(RecoveredMainPosViewModel viewModel)
+    private async Task PrintPendingClosureReceiptAsync(AuthenticatedMainPosViewModel viewModel)
     {
         try
         {
@@ -204,7 +204,7 @@ public partial class MainPosWindow : Window
         }
     }
 
-    private void WireRecoveredSessionControls(RecoveredMainPosViewModel viewModel)
+    private void WireSessionControls(AuthenticatedMainPosViewModel viewModel)
     {
         if (_sessionControlsWired)
         {
@@ -241,7 +241,7 @@ public partial class MainPosWindow : Window
         }
 
         _sessionControlsWired = true;
-        UpdateRecoveredSessionControls(viewModel);
+        UpdateSessionControls(viewModel);
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ public partial class MainPosWindow : Window
         return button;
     }
 
-    private void UpdateRecoveredSessionControls(RecoveredMainPosViewModel viewModel)
+    private void UpdateSessionControls(AuthenticatedMainPosViewModel viewModel)
     {
         if (_openSessionButton is not null)
         {
@@ -464,7 +464,7 @@ public partial class MainPosWindow : Window
 
     private async void CloseSessionButton_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is not RecoveredMainPosViewModel viewModel || _closeSessionCommand is null)
+        if (DataContext is not AuthenticatedMainPosViewModel viewModel || _closeSessionCommand is null)
         {
             return;
         }
@@ -493,7 +493,7 @@ public partial class MainPosWindow : Window
     /// draft store reports no unsafe business-day drafts. Any error during the check also blocks
     /// closure, so it fails closed.
     /// </summary>
-    private async Task<bool> IsLocalWorkSafeForSessionClosureAsync(RecoveredMainPosViewModel viewModel)
+    private async Task<bool> IsLocalWorkSafeForSessionClosureAsync(AuthenticatedMainPosViewModel viewModel)
     {
         try
         {
@@ -538,7 +538,7 @@ public partial class MainPosWindow : Window
     private async void CashMovementButton_Click(object sender, RoutedEventArgs e)
     {
         if (_cashMovementRunning
-            || DataContext is not RecoveredMainPosViewModel viewModel
+            || DataContext is not AuthenticatedMainPosViewModel viewModel
             || sender is not Button button
             || button.Tag is not string movementType)
         {
@@ -546,7 +546,7 @@ public partial class MainPosWindow : Window
         }
 
         _cashMovementRunning = true;
-        UpdateRecoveredSessionControls(viewModel);
+        UpdateSessionControls(viewModel);
         try
         {
             var coordinator = new CashMovementCoordinator(
@@ -568,7 +568,7 @@ public partial class MainPosWindow : Window
         finally
         {
             _cashMovementRunning = false;
-            UpdateRecoveredSessionControls(viewModel);
+            UpdateSessionControls(viewModel);
         }
     }
 

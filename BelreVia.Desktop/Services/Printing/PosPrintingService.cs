@@ -341,9 +341,7 @@ public class PosPrintingService : IPosPrintingService
             {
                 // Printers without an Id are bucketed by Windows printer name alone. Two configs
                 // with the same name and no Id share one ticket.
-                var key = string.IsNullOrWhiteSpace(printer.Id)
-                    ? printer.WindowsPrinterName
-                    : printer.Id + "|" + printer.WindowsPrinterName;
+                var key = PrinterKey(printer);
 
                 if (!buckets.TryGetValue(key, out var ticket))
                 {
@@ -390,9 +388,7 @@ public class PosPrintingService : IPosPrintingService
         {
             foreach (var printer in GetDeltaPrinters(printers, delta, currentOrder))
             {
-                var key = string.IsNullOrWhiteSpace(printer.Id)
-                    ? printer.WindowsPrinterName
-                    : printer.Id + "|" + printer.WindowsPrinterName;
+                var key = PrinterKey(printer);
 
                 // Dedupe key for a delta landing on one printer. It is needed because a delta can
                 // reach the same printer twice when two preferred destinations both resolve to it,

@@ -275,9 +275,9 @@ public static class SafePrintXmlTemplateRenderer
         if (IsTag(element, "items"))
         {
             var source = element.Attribute("source")?.Value;
-            var child = context.ForSource(source);
+            var itemContexts = context.ForSource(source);
 
-            foreach (var itemContext in child)
+            foreach (var itemContext in itemContexts)
             {
                 foreach (var itemElement in element.Elements())
                 {
@@ -410,7 +410,7 @@ public static class SafePrintXmlTemplateRenderer
             var widthHints = cols.Select(col => ParseBoundedInt(col.Attribute("width")?.Value, 0, 0, 12)).ToList();
             if (widthHints.Any(widthHint => widthHint > 0))
             {
-                table.Widths = widthHints.Select(widthHint => widthHint > 0 ? (double)widthHint : 1d).ToList();
+                table.Widths = widthHints.Select(widthHint => widthHint > 0 ? widthHint : 1d).ToList();
             }
             else if (cols.Count == 3 && cols.All(col => col.Attribute("colspan") is null))
             {
@@ -538,7 +538,7 @@ public static class SafePrintXmlTemplateRenderer
     /// attribute. Attributes are not merged one by one, so bold on the column is lost if the child
     /// only sets size.
     /// </summary>
-    private static EmbeddedPrintStyle? MergeStyle(EmbeddedPrintStyle parent, EmbeddedPrintStyle child, bool useChild) =>
+    private static EmbeddedPrintStyle? ChooseStyle(EmbeddedPrintStyle parent, EmbeddedPrintStyle child, bool useChild) =>
         useChild ? child : parent;
 
     /// <summary>
@@ -793,7 +793,7 @@ public static class SafePrintXmlTemplateRenderer
                 lines.AddRange(BuildTextLines(
                     childText,
                     child.Attribute("align")?.Value ?? col.Attribute("align")?.Value,
-                    MergeStyle(style, StyleFrom(child), HasStyleAttributes(child))));
+                    ChooseStyle(style, StyleFrom(child), HasStyleAttributes(child))));
             }
         }
 

@@ -78,7 +78,7 @@ public class LocalOrderDraftServiceTests
 [Collection("Desktop local data")]
 public class PosNotificationServiceTests
 {
-    private static BranchCallCenterOrderDtoSnapshot Order(string id, int revision)
+    private static BranchCallCenterOrderSnapshot Order(string id, int revision)
         => new(id, "CC-" + id[..4], "delivery", "Nour", "0100", revision, AmountTotal: 120m);
 
     [Fact]

@@ -21,11 +21,11 @@ using BelreVia.Desktop.Views;
 namespace BelreVia.Desktop.ViewModels;
 
 /// <summary>
-/// Keeps the existing MainPOSWindow production UI and code-behind. The constructor
+/// Keeps the existing MainPosWindow UI and code-behind. The constructor
 /// forwards the normal dependencies, then these members override selling lifecycle
 /// and live-stock submit/payment entry points with the authenticated equivalents.
 /// </summary>
-public sealed class RecoveredMainPosViewModel : MainPosViewModel
+public sealed class AuthenticatedMainPosViewModel : MainPosViewModel
 {
     private readonly ILocalOrderDraftService _draftService;
     private readonly IStockAuthorizationApiClient? _stockAuthorizationApiClient;
@@ -59,12 +59,12 @@ public sealed class RecoveredMainPosViewModel : MainPosViewModel
     private bool _canResumeClosing;
     private bool _employeeLoginEnabled;
 
-    public RecoveredMainPosViewModel()
+    public AuthenticatedMainPosViewModel()
         : this(new SqliteLocalOrderDraftService())
     {
     }
 
-    private RecoveredMainPosViewModel(ILocalOrderDraftService draftService)
+    private AuthenticatedMainPosViewModel(ILocalOrderDraftService draftService)
         : base(draftService)
     {
         _draftService = draftService;
@@ -139,7 +139,7 @@ public sealed class RecoveredMainPosViewModel : MainPosViewModel
     public bool CanChangeCashier => !_sessionActionRunning && !_cashierActionRunning && _hasOpenSession && _employeeLoginEnabled;
     public string OdooSessionState => _sessionState;
 
-    public async Task InitializeRecoveredAsync()
+    public async Task InitializeAuthenticatedAsync()
     {
         // Without a database or token, neither the policy nor the session status is loaded, so the
         // offline fallback stays refused.
